@@ -1,0 +1,73 @@
+/*
+ * An attached boolean property for CheckBox controls: setting it true subscribes a static Click
+ * handler, and setting it false removes it. Each click reads the box's Tag and, when it is a
+ * CheckBoxTag, passes the check state to it.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace AppsCommon.UI.ViewModelHelpers
+{
+	public static class CheckBoxHandler
+	{
+		public static readonly DependencyProperty CheckHandlerProperty =
+			DependencyProperty.RegisterAttached("CheckBoxHandler",
+												typeof(bool),
+												typeof(CheckBoxHandler),
+												new UIPropertyMetadata(false, CheckBoxHandler.Callback));
+
+		public static PropertyChangedCallback Callback
+		{
+			get
+			{
+				return new PropertyChangedCallback(Handler);
+			}
+		}
+
+		public static bool GetCheckBoxHandler(DependencyObject obj)
+		{
+			return (bool)obj.GetValue(CheckBoxHandler.CheckHandlerProperty);
+		}
+
+		public static void SetCheckBoxHandler(DependencyObject obj, bool value)
+		{
+			obj.SetValue(CheckBoxHandler.CheckHandlerProperty, value);
+		}
+
+		public static void Handler(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			CheckBox button = d as CheckBox;
+
+			if (button != null)
+			{
+				if ((bool)e.NewValue)
+				{
+					button.Click += new RoutedEventHandler(OnClick);
+				}
+				else
+				{
+					// As with the subscribe above, a delegate to the same static method compares
+					// equal, so this removes it.
+					button.Click -= new RoutedEventHandler(OnClick);
+				}
+			}
+		}
+
+
+		private static void OnClick(object sender, RoutedEventArgs e)
+		{
+			CheckBox checkBox = sender as CheckBox;
+
+			if (checkBox != null)
+			{
+				CheckBoxTag check = checkBox.Tag as CheckBoxTag;
+				if (check != null)
+				{
+					// Click is raised after the toggle, so this is the new state. An indeterminate
+					// (null) state is reported as true.
+					check.Click(checkBox.IsChecked ?? true);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace DeviceExtenderCore.DataClasses
+{
+    public class RequestMapPacket
+    {
+        public string Address { get; set; }
+
+        public string ToJsonString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+  }
+}

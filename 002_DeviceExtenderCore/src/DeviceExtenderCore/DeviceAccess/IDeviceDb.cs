@@ -1,0 +1,7 @@
+namespace DeviceExtenderCore.DeviceAccess
+{
+  public interface IDeviceDb
+  {
+    void AddDevice(string deviceId, string displayName);
+  }
+}

@@ -1,0 +1,6 @@
+namespace PhoneExtender.Interfaces
+{
+    public class INotificationModel
+    {
+    }
+}

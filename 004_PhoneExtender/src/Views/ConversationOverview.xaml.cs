@@ -1,0 +1,78 @@
+namespace PhoneExtender.Views
+{
+    using AppsCommon.Logging;
+    using PhoneExtender.ViewModels;
+    using System;
+    using System.Threading;
+    
+    /// <summary>
+    /// Interaction logic for ConversationOverview.xaml
+    /// </summary>
+    public partial class ConversationOverview : System.Windows.Controls.UserControl
+    {
+        public ConversationOverview()
+        {
+            InitializeComponent();
+
+            this.Dispatcher.BeginInvoke ( new ThreadStart ( delegate()
+                {
+                    SetupKeyboardListener ();
+                }
+            ) );
+        }
+
+        private void SetupKeyboardListener ()
+        {
+            Object obj = this.DataContext;
+            if ( obj != null )
+            {
+                ConversationOverviewViewModel cViewModel = obj as ConversationOverviewViewModel;
+                if ( cViewModel != null )
+                {
+                    cViewModel.OnFocusReplyText    += new Action(this.OnFocusReplyText);
+                    cViewModel.OnFocusSearchText   += new Action(this.OnFocusSearchText);
+                    cViewModel.OnScrollOverviewToTop += new Action ( OnScrollOverviewToTop );
+                }
+            }
+        }
+
+        private void OnScrollOverviewToTop ()
+        {
+            if ( this.ContactList == null )
+            {
+                Log.LogError ( "Contact list was null" );
+                return;
+            }
+            
+            try
+            {
+                if ( this.ContactList.Items != null && this.ContactList.Items.Count > 0 && this.ContactList.SelectedItem != null ) {
+                    this.ContactList.ScrollIntoView ( this.ContactList.SelectedItem );
+                }
+            }
+            catch ( Exception ex )
+            {
+                Log.LogError ( ex );
+            }
+        }
+
+        private void OnFocusSearchText()
+        {
+            ThreadPool.QueueUserWorkItem(x =>
+            {
+                this.Dispatcher.BeginInvoke(new ThreadStart(() =>
+                {
+                    Thread.Sleep(100);
+                    this.ConversationSearchBox.Focusable = true;
+                    this.ConversationSearchBox.Focus();
+                })
+                );
+            });
+        }
+
+        private void OnFocusReplyText()
+        {
+            this.ReplyView.SetKeyboardFocus ();
+        }
+    }
+}
