@@ -287,6 +287,9 @@ namespace Intel.ApplicationPairing
         /// <paramref name="majorVersion"/></param>
         public ScopedSdkInstance(Int32 majorVersion, Int32 minorVersion)
         {
+            // The finalizer's Uninitialize belongs to a successful Initialize only, so it is
+            // registered again once that has run.
+            GC.SuppressFinalize(this);
             // 1. Ensure that the installed Intel product supports the installed version
             // of the SDK.
             SdkInstance.ThrowIfUnsupportedVersion(majorVersion, minorVersion);
@@ -294,6 +297,7 @@ namespace Intel.ApplicationPairing
             // throws before any SDK state exists. The Uninitialize in Dispose or the finalizer is
             // the counterpart of this call.
             SdkInstance.Initialize();
+            GC.ReRegisterForFinalize(this);
         }
 
         /// <summary>

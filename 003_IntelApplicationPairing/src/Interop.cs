@@ -324,6 +324,12 @@ namespace Intel.ApplicationPairing
         private ConnectionHandle _clientSession;
         private IapStatus _status;
 
+        internal ListenerClientDroppedEventArgs(IapStatus status, ConnectionHandle connection)
+        {
+            this.Status = status;
+            this.Connection = connection;
+        }
+
         /// <summary>The handle of the associated connection</summary>
         /// <remarks>This object handle can be used to post completion results</remarks>
         public ConnectionHandle Connection

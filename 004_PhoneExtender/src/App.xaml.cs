@@ -22,7 +22,6 @@ using DeviceExtenderCore.Interfaces;
 using DeviceExtenderCore.Helpers;
 using PhoneExtender.Views;
 using DeviceExtenderCore.DeviceAccess;
-using PhoneExtender.Utility;
 using System.Windows.Threading;
 using Application = System.Windows.Application;
 namespace PhoneExtender
@@ -35,7 +34,7 @@ namespace PhoneExtender
 		private MainWindow mainWindow;
 		private NotifyIcon notifyIcon;
 		private MainWindowViewModel mainWindowViewModel;
-		private IDeviceAccess deviceAccess;
+		private DeviceAccess deviceAccess;
 		private ContextMenu notifyMenu;
 		private bool warningDisplayed = false;
 		private RunningWarningCountModel warningDisplayedModel;
@@ -142,12 +141,12 @@ namespace PhoneExtender
         {
             switch (status)
             {                    
-                case ServerStartStatus.BadCpu:
+                case ServerStartStatus.Incompatible:
                     StartupErrorWindow wnd = new StartupErrorWindow(StartupError.IncompatibleCpu);
                     wnd.ShowDialog();
                     break;
                 case ServerStartStatus.NoBonjour:
-                case ServerStartStatus.NoBonjourService:
+                case ServerStartStatus.BonjourNotRunning:
                     wnd = new StartupErrorWindow(StartupError.BonjourNotRunning);
                     wnd.ShowDialog();
                     break;

@@ -58,7 +58,7 @@ namespace PhoneExtender.Models
             {
                 lock (this.synchLock)
                 {
-                    return this.callHistory.Select(v => v);
+                    return this.callHistory.Select(v => v).ToList();
                 }
             }
         }
@@ -170,7 +170,7 @@ namespace PhoneExtender.Models
         {
             // There isn't at the give time we attempt to read the call log above, but give it some time
             // to let Android write it to the call log DB.
-            if (notificationType == CallNotificationType.CallEnded)
+            if (notificationType == CallNotificationType.Idle)
             {
                 ThreadPool.QueueUserWorkItem(x =>
                 {

@@ -143,16 +143,16 @@ namespace PhoneExtender.Models
         {
             switch (field)
             {
-                case ContactField.Name:
+                case ContactField.DisplayName:
                     this.DisplayName = newValue;
                     break;
-                case ContactField.GivenName:
+                case ContactField.FirstName:
                     this.FirstName = newValue;
                     break;
-                case ContactField.GivenMiddleName:
+                case ContactField.MiddleName:
                     this.MiddleName = newValue;
                     break;
-                case ContactField.FamilyName:
+                case ContactField.LastName:
                     this.LastName = newValue;
                     break;
                 case ContactField.EmailAddress:

@@ -317,12 +317,12 @@ namespace PhoneExtender.Models
                         // only update if changed
                         if (previousType != newType)
                         {
-                            this.deviceContacts.UpdateContact(contactId, rowId.ToString(), (int)UpdateCommand.Update, (int)ContactField.DataType, previousType.ToString(), newType.ToString());
+                            this.deviceContacts.UpdateContact(contactId, rowId.ToString(), (int)UpdateCommand.UpdateField, (int)ContactField.PhoneType, previousType.ToString(), newType.ToString());
                         }
 
                         if (ret && !previousData.ToLower().Equals(newData.ToLower()))
                         {
-                            this.deviceContacts.UpdateContact(contactId, rowId.ToString(), (int)UpdateCommand.Update, (int)ContactField.DataValue, previousData, newData);
+                            this.deviceContacts.UpdateContact(contactId, rowId.ToString(), (int)UpdateCommand.UpdateField, (int)ContactField.PhoneNumber, previousData, newData);
                         }
                     }
                 }
@@ -400,6 +400,10 @@ namespace PhoneExtender.Models
                     (contactList as List<ContactInfo>).ForEach(c =>
                     {
                         this.contactDictionary[deviceKey].Add(new ContactDetailModel(c, deviceKey));
+                        lock (this.contactNumberLock)
+                        {
+                            this.contactDictionary[deviceKey].Last().PhoneNumbers.Keys.ToList().ForEach(n => this.contactNumberMap[PhoneNumberScrubber.Scrub(n)] = c.LookupKey);
+                        }
                     });
 
                     List<string> ids = new List<string>();
@@ -453,14 +457,14 @@ namespace PhoneExtender.Models
                 {
                     switch (command)
                     {
-                        case UpdateCommand.Add:
+                        case UpdateCommand.CreateField:
                             break;
 
-                        case UpdateCommand.Update:
+                        case UpdateCommand.UpdateField:
                             contact.UpdateContactDetail(field, rowId, currentValue, proposedValue);
                             break;
 
-                        case UpdateCommand.Remove:
+                        case UpdateCommand.DeleteField:
                             contact.DeleteContactDetail(field, currentValue);
                             break;
                     }

@@ -149,7 +149,8 @@ namespace PhoneExtender.Models
             {
                 lock (synchLock)
                 {
-                    return threadItems;
+                    // A copy, so that readers on other threads never see the list change under them.
+                    return threadItems.ToList();
                 }
             }
         }
@@ -315,17 +316,17 @@ namespace PhoneExtender.Models
                     // below still fires for the matched item.
                     switch (sendStatus)
                     {
-                        case SendStatus.Sent:
+                        case SendStatus.MessageSent:
                             itemChanged.SendingStatus = SendingStatus.Sent;
                             break;
-                        case SendStatus.GenericFailure:
-                        case SendStatus.NullPDU:
+                        case SendStatus.FailedToSend:
+                        case SendStatus.FailedToSendTooLong:
                             itemChanged.SendingStatus = SendingStatus.FailedToSend;
                             break;
-                        case SendStatus.NoDefaultSmsService:
+                        case SendStatus.FailedToSendNoService:
                             itemChanged.SendingStatus = SendingStatus.FailedToSendNoService;
                             break;
-                        case SendStatus.RadioOff:
+                        case SendStatus.FailedToSendRadioOff:
                             itemChanged.SendingStatus = SendingStatus.FailedToSendRadioOff;
                             break;
                     }

@@ -4,6 +4,11 @@ using PhoneExtender.Models;
 
 namespace PhoneExtender.ViewModels
 {
+    /// <summary>
+    /// A contact's number was chosen from the drop-down
+    /// </summary>
+    public delegate void TargetSelectedHandler(string id, string name, string number);
+
     public class ContactComboItem : ViewModelBase<ContactComboItem>, IButtonViewModel
     {
         private bool highlightItem;

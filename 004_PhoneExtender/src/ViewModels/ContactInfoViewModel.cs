@@ -9,7 +9,6 @@ using PhoneExtender.Models;
 
 namespace PhoneExtender.ViewModels
 {
-    public delegate void MouseDownHandler(System.Windows.FrameworkElement elem, MouseEventArgs e);
     public delegate void SendSmsToContactHandler(string contactId, string phoneNumber);
     public delegate void ContactDataUpdatedHandler(string contactId, int previousPhoneType, int newPhoneType, string previousPhoneNumber, string newPhoneNumber);
 

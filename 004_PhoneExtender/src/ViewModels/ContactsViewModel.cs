@@ -239,6 +239,14 @@ namespace PhoneExtender.ViewModels
 
                 selectedContact = value;
                 NotifyPropertyChanged(p => p.SelectedContact);
+
+                // Ask the device for the selected contact's fresh details; RefreshSelectedContact shows them when they arrive
+                ContactDetailModel freshDetails;
+                if (value != null)
+                {
+                    model.TryGetContact(value.Id, deviceId, true, out freshDetails);
+                }
+
                 if (IsEditingSelectedContact)
                 {
                     OnEditDone();
@@ -711,7 +719,12 @@ namespace PhoneExtender.ViewModels
                 ContactDetailModel updatedContactDetail = new ContactDetailModel();
                 if (model.TryGetContact(contactId, deviceId, true, out updatedContactDetail))
                 {
-                    SelectedContact = new ContactInfoViewModel(updatedContactDetail, selectedContact.ThumbnailData);
+                    ContactInfoViewModel refreshedContact = new ContactInfoViewModel(updatedContactDetail, selectedContact.ThumbnailData);
+
+                    // The fresh view model sends SMS requests and number edits as the listed one does
+                    refreshedContact.OnSendSmsToContact += OnSendSmsToContact;
+                    refreshedContact.OnPhoneNumberUpdated += OnPhoneNumberUpdated;
+                    SelectedContact = refreshedContact;
                 }
             }
         }

@@ -241,10 +241,10 @@ namespace PhoneExtender.ViewModels
                         this.DisplayName += !String.IsNullOrEmpty(MiddleName) ? " " + MiddleName : String.Empty;
                         this.DisplayName += !String.IsNullOrEmpty(LastName) ? " " + LastName : String.Empty;
 
-                        SendUpdate(Id, UpdateCommand.UPDATE_CONTACT, ContactField.DISPLAY_NAME, previousDisplayName, this.DisplayName);
-                        SendUpdate(Id, UpdateCommand.UPDATE_CONTACT, ContactField.FIRST, previousFirstName, FirstName);
-                        SendUpdate(Id, UpdateCommand.UPDATE_CONTACT, ContactField.MIDDLE, previousMiddleName, MiddleName);
-                        SendUpdate(Id, UpdateCommand.UPDATE_CONTACT, ContactField.LAST, previousLastName, LastName);
+                        SendUpdate(Id, UpdateCommand.UpdateField, ContactField.DisplayName, previousDisplayName, this.DisplayName);
+                        SendUpdate(Id, UpdateCommand.UpdateField, ContactField.FirstName, previousFirstName, FirstName);
+                        SendUpdate(Id, UpdateCommand.UpdateField, ContactField.MiddleName, previousMiddleName, MiddleName);
+                        SendUpdate(Id, UpdateCommand.UpdateField, ContactField.LastName, previousLastName, LastName);
 
                         // Remember current name for next loop
                         previousDisplayName = this.DisplayName;
@@ -299,7 +299,7 @@ namespace PhoneExtender.ViewModels
                 if (rc)
                 {
                     // Send DELETE DB call
-                    SendUpdate(dataid.ToString(), UpdateCommand.DELETE, ContactField.WORK_EMAIL /* field type doesn't matter for deletes */, data, data);
+                    SendUpdate(dataid.ToString(), UpdateCommand.DeleteField, ContactField.EmailAddress /* field type doesn't matter for deletes */, data, data);
 
                     // Delete from email collection
                     EditEmailDataInfoViewModel vm = EmailAddresses.SingleOrDefault(e => e.Data.Equals(data));
@@ -324,7 +324,7 @@ namespace PhoneExtender.ViewModels
                 if (rc)
                 {
                     // Send DELETE DB call
-                    SendUpdate(dataid.ToString(), UpdateCommand.DELETE, ContactField.MOBILE_NUMBER /* field type doesn't matter for deletes */, data, data);
+                    SendUpdate(dataid.ToString(), UpdateCommand.DeleteField, ContactField.PhoneNumber /* field type doesn't matter for deletes */, data, data);
 
                     // Delete from phone number collection
                     EditPhoneDataInfoViewModel vm = PhoneNumbers.SingleOrDefault(p => p.Data.Equals(data));
@@ -352,13 +352,13 @@ namespace PhoneExtender.ViewModels
                     // Send data type update if changed
                     if (curType != newType)
                     {
-                        SendUpdate(dataid.ToString(), UpdateCommand.UPDATE_CONTACT, ContactField.WORK_EMAIL_TYPE, curType.ToString(), newType.ToString());
+                        SendUpdate(dataid.ToString(), UpdateCommand.UpdateField, ContactField.EmailType, curType.ToString(), newType.ToString());
                     }
 
                     // Send data string update if changed
                     if (!curData.ToLower().Equals(newData.ToLower()))
                     {
-                        SendUpdate(dataid.ToString(), UpdateCommand.UPDATE_CONTACT, ContactField.WORK_EMAIL, curData, newData);
+                        SendUpdate(dataid.ToString(), UpdateCommand.UpdateField, ContactField.EmailAddress, curData, newData);
                     }
                 }
             }
@@ -380,13 +380,13 @@ namespace PhoneExtender.ViewModels
                     // Send data type update if changed
                     if (curType != newType)
                     {
-                        SendUpdate(dataid.ToString(), UpdateCommand.UPDATE_CONTACT, ContactField.MOBILE_NUMBER_TYPE, curType.ToString(), newType.ToString());
+                        SendUpdate(dataid.ToString(), UpdateCommand.UpdateField, ContactField.PhoneType, curType.ToString(), newType.ToString());
                     }
 
                     // Send data string update if changed
                     if (!curData.ToLower().Equals(newData.ToLower()))
                     {
-                        SendUpdate(dataid.ToString(), UpdateCommand.UPDATE_CONTACT, ContactField.MOBILE_NUMBER, curData, newData);
+                        SendUpdate(dataid.ToString(), UpdateCommand.UpdateField, ContactField.PhoneNumber, curData, newData);
                     }
                 }
             }

@@ -6,7 +6,6 @@ namespace PhoneExtender.ViewModels
     using AppsCommon.Debug;
     using PhoneExtender.Models;
 
-    public delegate void DataUpdatedHandler(int curType, int newType, string curData, string newData);
     public delegate void DataDeletedHandler(int type, string data);
 
     public class EditPhoneDataInfoViewModel : ViewModelBase<EditPhoneDataInfoViewModel>, IButtonViewModel, ILiveTextBoxViewModel, IComboBoxHandler

@@ -22,7 +22,6 @@ namespace PhoneExtender.ViewModels
     using DeviceExtenderCore.DeviceAccess;
     using DeviceExtenderCore.Interfaces;
     using DeviceExtenderService.DataClasses;
-    using DeviceExtenderService.ServiceInterfaces;
     using PhoneExtender.Interfaces;
     using PhoneExtender.Models;
     using Microsoft.Win32;
@@ -237,7 +236,7 @@ namespace PhoneExtender.ViewModels
             Log.LogInformation("Notification window - Displaying call notification window");
             switch (notificationType)
             {
-                case CallNotificationType.Incoming:
+                case CallNotificationType.Ringing:
                     //// clear values
                     this.CallNotification.DisplayName = string.Empty;
                     this.CallNotification.SenderAddress = string.Empty;

@@ -29,6 +29,16 @@ namespace PhoneExtender.ViewModels
     }
 
     /// <summary>
+    /// Raised when the user replies to a notification.
+    /// </summary>
+    public delegate void ReplyTextHandler(string messageId, string deviceKey, string senderId, string senderAddress, string message);
+
+    /// <summary>
+    /// Raised with the id of a notification.
+    /// </summary>
+    public delegate void NotificationIdHandler(string notificationId);
+
+    /// <summary>
     /// View model for a single incoming message notification.
     /// </summary>
     public class NotificationItemViewModel 
@@ -313,7 +323,7 @@ namespace PhoneExtender.ViewModels
         {
             switch (status)
             {
-                case SendStatus.Sent:
+                case SendStatus.MessageSent:
                     if (lastReceiveTime < sendTime)
                     {
                         Application.Current.Dispatcher.BeginInvoke(
@@ -323,16 +333,16 @@ namespace PhoneExtender.ViewModels
                             }));
                     }
                     break;
-                case SendStatus.Failed:
-                case SendStatus.FailedNotReplyable:
+                case SendStatus.FailedToSend:
+                case SendStatus.FailedToSendTooLong:
                     SendingStatus = SendingStatus.FailedToSend;
                     NotifyPropertyChanged(x => x.SendingStatus);
                     break;
-                case SendStatus.FailedNoService:
+                case SendStatus.FailedToSendNoService:
                     SendingStatus = SendingStatus.FailedToSendNoService;
                     NotifyPropertyChanged(x => x.SendingStatus);
                     break;
-                case SendStatus.FailedPhoneOff:
+                case SendStatus.FailedToSendRadioOff:
                     SendingStatus = SendingStatus.FailedToSendRadioOff;
                     NotifyPropertyChanged(x => x.SendingStatus);
                     break;

@@ -2,6 +2,11 @@ namespace PhoneExtender.ViewModels
 {
     using AppsCommon.UI.ViewModelHelpers;
 
+    /// <summary>
+    /// Raised with the connection id of the device whose pairing was accepted or cancelled.
+    /// </summary>
+    public delegate void AcceptDenyHandler(string connectionId);
+
     public class PairingViewModel : ViewModelBase<PairingViewModel>, IButtonViewModel
     {
         private const string AcceptTagId = "Accept";

@@ -17,12 +17,10 @@ using PhoneExtender.Models;
 
 using DeviceExtenderCore;
 using DeviceExtenderCore.Interfaces;
-using DeviceExtenderCore.DeviceServices;
 using DeviceExtenderCore.DeviceAccess;
 using DeviceExtenderService.DataClasses;
 
 using PhoneExtender.Interfaces;
-using PhoneExtender.Impl;
 
 namespace PhoneExtender.ViewModels
 {
@@ -545,16 +543,22 @@ namespace PhoneExtender.ViewModels
                 else
                 {
                     // have contact ID - no query required
-                    uint codeToSend = deviceMessaging.SendSms(item.ContactId, item.Address, SmsMessage);
-                    requestCodeMap.Add(codeToSend, item.Address);
+                    // (recorded under the lock before its send status can be handled)
+                    lock (this)
+                    {
+                        uint codeToSend = deviceMessaging.SendSms(item.ContactId, item.Address, SmsMessage);
+                        requestCodeMap.Add(codeToSend, item.Address);
+                    }
                 }
             }
 
             if (contactQueryList.Count > 0)
             {
-                uint contactQueryRequestId = deviceContacts.SendContactQuery(contactQueryList);
+                uint contactQueryRequestId;
                 lock (this)
                 {
+                    // sent under the lock, so the answer finds the query recorded
+                    contactQueryRequestId = deviceContacts.SendContactQuery(contactQueryList);
                     contactQueryDictionary.Add(contactQueryRequestId, contactQueryList);
                 }
                 // wait for up to 5 seconds for a response
@@ -564,8 +568,11 @@ namespace PhoneExtender.ViewModels
                     foreach (ContactQuery query in contactQueryList)
                     {
                         string address = query.PhoneNumber;
-                        uint codeToSend = deviceMessaging.SendSms(query.ContactId, address, SmsMessage);
-                        requestCodeMap.Add(codeToSend, address);
+                        lock (this)
+                        {
+                            uint codeToSend = deviceMessaging.SendSms(query.ContactId, address, SmsMessage);
+                            requestCodeMap.Add(codeToSend, address);
+                        }
                     }
                     lock (this)
                     {
@@ -583,6 +590,11 @@ namespace PhoneExtender.ViewModels
         /// <param name="requestId">The request ID.</param>
         private void OnContactQueryAnswered(string uniqueConnectionId, List<ContactQuery> contactQueryList, uint requestId)
         {
+            // waits until a query being sent is recorded
+            lock (this)
+            {
+            }
+
             if (contactQueryDictionary.ContainsKey(requestId))
             {
                 lock (this)
@@ -602,45 +614,48 @@ namespace PhoneExtender.ViewModels
         /// <param name="sendStatus">The send status of the message.</param>
         private void OnUpdateSendStatus(string uniqueConnectionId, uint requestId, SendStatus sendStatus)
         {
-            if (requestCodeMap.ContainsKey(requestId))
+            lock (this)
             {
-                Log.LogInformation("Send SMS view model received text message send status, Connection Id: {0}, Request Id: {1}, Send Status {2}",
-                    uniqueConnectionId, requestId, sendStatus);
-
-                if (MessageSendStatus == SendingStatus.Sent || MessageSendStatus == SendingStatus.Sending)
+                if (requestCodeMap.ContainsKey(requestId))
                 {
-                    switch (sendStatus)
+                    Log.LogInformation("Send SMS view model received text message send status, Connection Id: {0}, Request Id: {1}, Send Status {2}",
+                        uniqueConnectionId, requestId, sendStatus);
+
+                    if (MessageSendStatus == SendingStatus.Sent || MessageSendStatus == SendingStatus.Sending)
                     {
-                        case SendStatus.Successful:
-                            MessageSendStatus = SendingStatus.Sent;
-                            break;
+                        switch (sendStatus)
+                        {
+                            case SendStatus.MessageSent:
+                                MessageSendStatus = SendingStatus.Sent;
+                                break;
 
-                        case SendStatus.UnknownError:
-                            MessageSendStatus = SendingStatus.FailedToSend;
-                            break;
+                            case SendStatus.FailedToSend:
+                                MessageSendStatus = SendingStatus.FailedToSend;
+                                break;
 
-                        case SendStatus.TooLong:
-                            MessageSendStatus = SendingStatus.FailedToSendTooLong;
-                            EnableSend = true;
-                            break;
+                            case SendStatus.FailedToSendTooLong:
+                                MessageSendStatus = SendingStatus.FailedToSendTooLong;
+                                EnableSend = true;
+                                break;
 
-                        case SendStatus.NoService:
-                            MessageSendStatus = SendingStatus.FailedToSendNoService;
-                            break;
+                            case SendStatus.FailedToSendNoService:
+                                MessageSendStatus = SendingStatus.FailedToSendNoService;
+                                break;
 
-                        case SendStatus.RadioOff:
-                            MessageSendStatus = SendingStatus.FailedToSendRadioOff;
-                            break;
+                            case SendStatus.FailedToSendRadioOff:
+                                MessageSendStatus = SendingStatus.FailedToSendRadioOff;
+                                break;
+                        }
                     }
                 }
-            }
 
-            // Close the window on a successful send, allow 
-            // the user to read results on failure.
-            requestCodeMap.Remove(requestId);
-            if(requestCodeMap.Keys.Count == 0 && MessageSendStatus == SendingStatus.Sent )
-            {
-                CloseView();
+                // Close the window on a successful send, allow 
+                // the user to read results on failure.
+                requestCodeMap.Remove(requestId);
+                if(requestCodeMap.Keys.Count == 0 && MessageSendStatus == SendingStatus.Sent )
+                {
+                    CloseView();
+                }
             }
         }
 

@@ -3,8 +3,6 @@ namespace PhoneExtender.Views
     using System.Windows;
     using System.Windows.Controls;
     using AppsCommon.IoC;
-    using DeviceExtenderCore.Common;
-    using DeviceExtenderCore.Schemas;
     using PhoneExtender.Interfaces;
     using PhoneExtender.ViewModels;
 

@@ -27,6 +27,7 @@ namespace PhoneExtender.Views
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
+            this.ContextPopup.IsOpen = false;
         }
 
         private void PrefMenu_Click(object sender, RoutedEventArgs e)

@@ -143,7 +143,7 @@ namespace PhoneExtender.Views
                         new ThreadStart(
                             () =>
                             {
-                                if (!this.viewModel.Visible)
+                                if (this.viewModel.Visible == Visibility.Visible)
                                 {
                                     // trick for resetting position                    
                                     // seems like
@@ -208,7 +208,7 @@ namespace PhoneExtender.Views
 
         private void OnVisibleUpdate()
         {
-            if (!this.viewModel.Visible)
+            if (this.viewModel.Visible == Visibility.Visible)
             {
                 if (this.Dispatcher.Thread != Thread.CurrentThread)
                 {

@@ -8,7 +8,6 @@ namespace DeviceExtenderCore.DeviceAccess
   using DeviceExtenderService.Helpers;
   using DeviceExtenderService.Interfaces;
   using DalriZoCore;
-  using DalriZoCore.StreamProtocol;
 
   #endregion
 

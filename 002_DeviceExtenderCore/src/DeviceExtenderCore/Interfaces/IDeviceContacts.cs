@@ -7,7 +7,6 @@ namespace DeviceExtenderCore.Interfaces
   using System.Linq;
   using DeviceExtenderCore.DataClasses;
   using DeviceExtenderService.DataClasses;
-  using DalriZoCore.PduProtocol;
 
   #endregion
 

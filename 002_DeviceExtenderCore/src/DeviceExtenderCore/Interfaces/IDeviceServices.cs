@@ -4,7 +4,6 @@ namespace DeviceExtenderCore.Interfaces
   using DeviceExtenderService.DataClasses;
   using DeviceExtenderService.Interfaces;
   using DalriZoCore;
-  using DalriZoCore.PduProtocol;
 
   /// <param name="uniqueConnectionId">Connection ID for client</param>
   /// <summary>

@@ -8,10 +8,6 @@ namespace DeviceExtenderService.Interfaces
   using DeviceExtenderCore.DataClasses;
   using DeviceExtenderCore.DeviceAccess;
   using DalriZoCore;
-  using DalriZoCore.DataClasses;
-  using DalriZoCore.PairingClasses;
-  using DalriZoCore.PduProtocol;
-  using DalriZoCore.StreamProtocol;
 
   #endregion
 
