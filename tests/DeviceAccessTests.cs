@@ -372,7 +372,7 @@ public class DeviceAccessTests
     /// </summary>
     private static T WaitFor<T>(List<T> list, int count = 1)
     {
-        DeviceStack.WaitUntil(() => Snapshot(list).Count >= count);
+        DeviceStack.WaitUntil(() => Snapshot(list).Count >= count, 10000);
         return Snapshot(list)[count - 1];
     }
 

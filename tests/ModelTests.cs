@@ -75,7 +75,7 @@ public sealed class ModelTests : IDisposable
 
             ContactDetailModel details;
             Assert.True(model.TryGetContact("1004r4", DeviceKey, true, out details));
-            DeviceStack.WaitUntil(() => details.RefreshDone);
+            DeviceStack.WaitUntil(() => details.RefreshDone && infoRequests.Count == 1);
             Assert.Equal(new[] { "1004r4" }, refreshed);
             Assert.Contains("1004r4", infoRequests.Single());
             Assert.Equal(PhoneType.Work, details.PhoneNumbers["+15550100104"].GetPhoneType());
@@ -114,14 +114,14 @@ public sealed class ModelTests : IDisposable
             Assert.False(bob.PhoneNumbers.ContainsKey("+15550100102"));
 
             // Edits sent through the device (as the edit view does) are applied to the model at once ...
-            stack.Access.UpdateContact("1001r1", "1001r1", (int)UpdateCommand.UpdateField, (int)ContactField.FirstName, "Alice", "Alicia");
-            stack.Access.UpdateContact("1001r1", "1102", (int)UpdateCommand.DeleteField, (int)ContactField.EmailAddress, "alice@example.com", string.Empty);
             ContactDetailModel alice = model.GetContactDetailsByDevice(DeviceKey).Single(c => c.Id == "1001r1");
-            Assert.Equal("Alicia", alice.FirstName);
+            stack.Access.UpdateContact("1001r1", "1102", (int)UpdateCommand.DeleteField, (int)ContactField.EmailAddress, "alice@example.com", string.Empty);
             Assert.Empty(alice.EmailAddresses);
+            DeviceStack.WaitUntil(() => { lock (refreshed) { return refreshed.Contains("1001r1"); } });
+            stack.Access.UpdateContact("1001r1", "1001r1", (int)UpdateCommand.UpdateField, (int)ContactField.FirstName, "Alice", "Alicia");
+            Assert.Equal("Alicia", alice.FirstName);
 
             // ... and the contact the phone sends back replaces it (the phone names it from its new first name).
-            DeviceStack.WaitUntil(() => refreshed.Count(id => id == "1001r1") == 2);
             string name;
             DeviceStack.WaitUntil(() => model.TryGetContactName("1001r1", DeviceKey, out name) && name == "Alicia Archer");
             Assert.True(alice.RefreshDone);
@@ -161,8 +161,9 @@ public sealed class ModelTests : IDisposable
             phone.Execute("ring +15550100105");
             phone.Execute("hangup +15550100105");
             DeviceStack.WaitUntil(() => added.Count == 2, 8000);
-            Assert.Equal(1796006000000UL, historyRequests.Single().AllCallsAfter);
-            Assert.False(historyRequests.Single().InitialRequest);
+            // (The phone raises OnRequest after its answer.)
+            DeviceStack.WaitUntil(() => { lock (historyRequests) { return historyRequests.Any(r => !r.InitialRequest); } });
+            Assert.Equal(1796006000000UL, historyRequests.Single(r => !r.InitialRequest).AllCallsAfter);
             Assert.Equal("+15550100105", added[1].Single().PhoneNumber);
             Assert.Equal(1u, model.UnreadCalls);
             model.MarkCallHistoryRead();

@@ -22,6 +22,9 @@
  * The listener side raises OnConnected before it sends 'A', so its handlers run before the client
  * can send data; what the listener side writes before 'A' has gone out is queued and sent right
  * after it. After 'A' the socket carries the data stream only.
+ *
+ * A connection's owner subscribes to it after Pair has returned (and, on the listener side, inside
+ * OnClientAdded), so its pairing thread raises nothing before both have returned.
  */
 #include "iap_standin.h"
 
@@ -127,6 +130,7 @@ typedef struct conn {
     char token[7];
     int drop_reported;
     int handed_out;    /* listener side: the OnClientAdded callbacks that handed it out have returned */
+    int pair_returned; /* IapConnectionPair has returned to its caller */
     connection_sub_t *subs;
     auth_listener_t auth;
     pthread_mutex_t write_lock; /* orders frames and data on the socket */
@@ -157,7 +161,7 @@ typedef struct stream {
     conn_t *conn;
 } stream_t;
 
-static pthread_cond_t g_handed_out = PTHREAD_COND_INITIALIZER; /* with g_lock */
+static pthread_cond_t g_ready = PTHREAD_COND_INITIALIZER; /* with g_lock: handed_out, pair_returned */
 static listener_t *g_listeners;
 static conn_t *g_conns;
 static stream_t *g_streams;
@@ -449,11 +453,6 @@ static void pairing_lost(conn_t *c)
 static void listener_side_pairing(conn_t *c)
 {
     char type, payload[256];
-    /* Its owner subscribes inside OnClientAdded, possibly after Pair: raise nothing before that returned. */
-    pthread_mutex_lock(&g_lock);
-    while (!c->handed_out && !c->closed && !c->destroyed)
-        pthread_cond_wait(&g_handed_out, &g_lock);
-    pthread_mutex_unlock(&g_lock);
     int r = next_frame(c, &type, payload, sizeof(payload));
     iap_guid peer;
     if (r != 1 || type != 'H' || guid_parse(payload, &peer) != 0) {
@@ -557,6 +556,12 @@ static void client_side_pairing(conn_t *c)
 static void *pairing_thread(void *arg)
 {
     conn_t *c = arg;
+    /* The owner subscribes after Pair returned (and, on the listener side, inside OnClientAdded):
+     * raise nothing before both have returned. */
+    pthread_mutex_lock(&g_lock);
+    while ((!c->handed_out || !c->pair_returned) && !c->closed && !c->destroyed)
+        pthread_cond_wait(&g_ready, &g_lock);
+    pthread_mutex_unlock(&g_lock);
     if (c->listener_side)
         listener_side_pairing(c);
     else
@@ -727,7 +732,7 @@ static void *accept_thread(void *arg)
                 subs[i].events.client_added(IAP_NO_ERROR, c, subs[i].context);
         pthread_mutex_lock(&g_lock);
         c->handed_out = 1;
-        pthread_cond_broadcast(&g_handed_out);
+        pthread_cond_broadcast(&g_ready);
         conn_release_locked(c);
         pthread_mutex_unlock(&g_lock);
     }
@@ -1009,7 +1014,7 @@ EXPORT iap_status IapConnectionDestroy(void *connection)
     conn_t *c = conn_find(connection);
     if (c) {
         c->destroyed = 1;
-        pthread_cond_broadcast(&g_handed_out);
+        pthread_cond_broadcast(&g_ready);
         if (c->fd >= 0)
             shutdown(c->fd, SHUT_RDWR);
         conn_release_locked(c);
@@ -1137,6 +1142,10 @@ EXPORT iap_status IapConnectionPair(void *connection)
         return IAP_INTERNAL;
     }
     pthread_detach(thread);
+    pthread_mutex_lock(&g_lock);
+    c->pair_returned = 1;
+    pthread_cond_broadcast(&g_ready);
+    pthread_mutex_unlock(&g_lock);
     return IAP_NO_ERROR;
 }
 
@@ -1146,7 +1155,7 @@ EXPORT iap_status IapConnectionClose(void *connection)
     conn_t *c = conn_find(connection);
     if (c && !c->closed) {
         c->closed = 1;
-        pthread_cond_broadcast(&g_handed_out);
+        pthread_cond_broadcast(&g_ready);
         shutdown(c->fd, SHUT_RDWR); /* a blocked read returns 0, here and at the peer */
     }
     pthread_mutex_unlock(&g_lock);

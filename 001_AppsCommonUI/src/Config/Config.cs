@@ -60,7 +60,15 @@ namespace AppsCommon
 
 		private XDocument Load()
 		{
-			XDocument doc = File.Exists(this.path) ? XDocument.Load(this.path) : new XDocument(new XElement("configuration"));
+			XDocument doc = new XDocument(new XElement("configuration"));
+			if (File.Exists(this.path))
+			{
+				// read through a stream: XDocument.Load(string) takes the path as a URI
+				using (Stream stream = File.OpenRead(this.path))
+				{
+					doc = XDocument.Load(stream);
+				}
+			}
 
 			if (doc.Root.Element("appSettings") == null)
 			{

@@ -10,13 +10,14 @@ namespace PhoneExtender.Models
     using AppsCommon.Logging;
 
     using PhoneExtender.Interfaces;
+    using PhoneExtender.Views;
 
     using SoftwareUpdateLib;
 
     /// <summary>
     /// Software update over the update library: the feed it checks is named by the UpdateFeed setting
     /// </summary>
-    public partial class UpdateModel : IUpdateModel
+    public class UpdateModel : IUpdateModel
     {
         private readonly object operationLock = new object();
         private readonly ISettingsModel settings;
@@ -125,16 +126,14 @@ namespace PhoneExtender.Models
         {
             if (this.updaterWindow == null)
             {
-                this.CreateUpdaterWindow();
-                ((Window)this.updaterWindow).Closed += (s, e) => this.updaterWindow = null;
-                ((Window)this.updaterWindow).Show();
+                var window = new SWUpdateView();
+                window.Closed += (s, e) => this.updaterWindow = null;
+                this.updaterWindow = window;
+                window.Show();
             }
 
             ((Window)this.updaterWindow).Activate();
         }
-
-        // Interim while SWUpdateView is out of the build (Pending.props): UpdateModel.Window.cs sets updaterWindow.
-        partial void CreateUpdaterWindow();
 
         private SoftwareUpdater CreateUpdater()
         {

@@ -607,55 +607,64 @@ namespace PhoneExtender.ViewModels
         }
 
         /// <summary>
+        /// Handles a send status under the lock that records each send, so that a status never arrives before its
+        /// request id is known.
+        /// </summary>
+        private void OnUpdateSendStatus(string uniqueConnectionId, uint requestId, SendStatus sendStatus)
+        {
+            lock (this)
+            {
+                UpdateSendStatus(uniqueConnectionId, requestId, sendStatus);
+            }
+        }
+
+        /// <summary>
         /// Event to handle updates to the sms send status.
         /// </summary>
         /// <param name="uniqueConnectionId">The device the sms message was sent to.</param>
         /// <param name="requestId">The send request id (assigned when the sms message was sent).</param>
         /// <param name="sendStatus">The send status of the message.</param>
-        private void OnUpdateSendStatus(string uniqueConnectionId, uint requestId, SendStatus sendStatus)
+        private void UpdateSendStatus(string uniqueConnectionId, uint requestId, SendStatus sendStatus)
         {
-            lock (this)
+            if (requestCodeMap.ContainsKey(requestId))
             {
-                if (requestCodeMap.ContainsKey(requestId))
+                Log.LogInformation("Send SMS view model received text message send status, Connection Id: {0}, Request Id: {1}, Send Status {2}",
+                    uniqueConnectionId, requestId, sendStatus);
+
+                if (MessageSendStatus == SendingStatus.Sent || MessageSendStatus == SendingStatus.Sending)
                 {
-                    Log.LogInformation("Send SMS view model received text message send status, Connection Id: {0}, Request Id: {1}, Send Status {2}",
-                        uniqueConnectionId, requestId, sendStatus);
-
-                    if (MessageSendStatus == SendingStatus.Sent || MessageSendStatus == SendingStatus.Sending)
+                    switch (sendStatus)
                     {
-                        switch (sendStatus)
-                        {
-                            case SendStatus.MessageSent:
-                                MessageSendStatus = SendingStatus.Sent;
-                                break;
+                        case SendStatus.MessageSent:
+                            MessageSendStatus = SendingStatus.Sent;
+                            break;
 
-                            case SendStatus.FailedToSend:
-                                MessageSendStatus = SendingStatus.FailedToSend;
-                                break;
+                        case SendStatus.FailedToSend:
+                            MessageSendStatus = SendingStatus.FailedToSend;
+                            break;
 
-                            case SendStatus.FailedToSendTooLong:
-                                MessageSendStatus = SendingStatus.FailedToSendTooLong;
-                                EnableSend = true;
-                                break;
+                        case SendStatus.FailedToSendTooLong:
+                            MessageSendStatus = SendingStatus.FailedToSendTooLong;
+                            EnableSend = true;
+                            break;
 
-                            case SendStatus.FailedToSendNoService:
-                                MessageSendStatus = SendingStatus.FailedToSendNoService;
-                                break;
+                        case SendStatus.FailedToSendNoService:
+                            MessageSendStatus = SendingStatus.FailedToSendNoService;
+                            break;
 
-                            case SendStatus.FailedToSendRadioOff:
-                                MessageSendStatus = SendingStatus.FailedToSendRadioOff;
-                                break;
-                        }
+                        case SendStatus.FailedToSendRadioOff:
+                            MessageSendStatus = SendingStatus.FailedToSendRadioOff;
+                            break;
                     }
                 }
+            }
 
-                // Close the window on a successful send, allow 
-                // the user to read results on failure.
-                requestCodeMap.Remove(requestId);
-                if(requestCodeMap.Keys.Count == 0 && MessageSendStatus == SendingStatus.Sent )
-                {
-                    CloseView();
-                }
+            // Close the window on a successful send, allow 
+            // the user to read results on failure.
+            requestCodeMap.Remove(requestId);
+            if(requestCodeMap.Keys.Count == 0 && MessageSendStatus == SendingStatus.Sent )
+            {
+                CloseView();
             }
         }
 
