@@ -5,11 +5,7 @@ namespace PhoneExtender.Views
     using System.Diagnostics.CodeAnalysis;
     using System.Drawing;
     using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Input;
     using System.Windows.Media;
-
-    using AppsCommon.UI.ViewModelHelpers;
 
     using AppsCommon.Logging;
 
@@ -159,28 +155,6 @@ namespace PhoneExtender.Views
                             }));
                 }));          
             resetThread.Start();
-        }
-        #endregion
-
-        #region Reply box
-
-        // AppsCommonUI has no attached handler for TextBoxTag: the reply box passes its keys and focus to the tag here.
-        private void ReplyBox_KeyDown(object sender, KeyEventArgs e)
-        {
-            TextBoxTag tag = ((FrameworkElement)sender).Tag as TextBoxTag;
-            if (tag != null)
-            {
-                tag.KeyDown(e.Key);
-            }
-        }
-
-        private void ReplyBox_FocusChanged(object sender, RoutedEventArgs e)
-        {
-            TextBoxTag tag = ((FrameworkElement)sender).Tag as TextBoxTag;
-            if (tag != null)
-            {
-                tag.UpdateFocus(e.RoutedEvent == UIElement.GotFocusEvent);
-            }
         }
         #endregion
 
