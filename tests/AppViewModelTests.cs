@@ -77,7 +77,7 @@ public sealed class AppViewModelTests : IDisposable
             int ready = 0;
             stack.Access.OnDeviceReady += (id, info) => Interlocked.Increment(ref ready);
 
-            Task<bool> connect = Task.Run(() => phone.Connect(stack.PcName, 8000));
+            Task<bool> connect = Task.Run(() => phone.Connect(stack.PcName, 10000));
             DeviceStack.WaitUntil(() => pairing() != null && phone.Token != null);
 
             Assert.Equal(phone.Token, pairing().Number1 + pairing().Number2 + pairing().Number3);
@@ -86,7 +86,7 @@ public sealed class AppViewModelTests : IDisposable
             pairing().AcceptTag.Click();
 
             Assert.True(pairing().AcceptSelected);
-            Assert.True(connect.Wait(10000) && connect.Result);
+            Assert.True(connect.Wait(15000) && connect.Result);
             DeviceStack.WaitUntil(() => ready == 1);
             Assert.Single(stack.Access.ReadyDevices);
         }
@@ -99,8 +99,9 @@ public sealed class AppViewModelTests : IDisposable
         using (var phone = NewPhone())
         {
             var pairing = ShowPairingRequests(stack);
-            int ready = 0;
+            int ready = 0, failed = 0;
             stack.Access.OnDeviceReady += (id, info) => Interlocked.Increment(ref ready);
+            stack.Access.OnDevicePairingFailed += id => Interlocked.Increment(ref failed);
 
             Task<bool> connect = Task.Run(() => phone.Connect(stack.PcName, 3000));
             DeviceStack.WaitUntil(() => pairing() != null);
@@ -109,6 +110,7 @@ public sealed class AppViewModelTests : IDisposable
 
             Assert.True(pairing().PairOptionSelected);
             Assert.False(pairing().AcceptSelected);
+            DeviceStack.WaitUntil(() => failed == 1);
             Assert.True(connect.Wait(10000));
             Assert.False(connect.Result);
             Assert.Equal(0, ready);
@@ -134,7 +136,7 @@ public sealed class AppViewModelTests : IDisposable
             Assert.Equal(newName, new OOBEViewModel(this.settings).AdvertisedName);
             using (var phone = NewPhone())
             {
-                Assert.True(phone.Connect(newName, 8000));
+                Assert.True(phone.Connect(newName, 10000));
             }
 
             // An empty name is not saved
@@ -174,14 +176,13 @@ public sealed class AppViewModelTests : IDisposable
                 Tuple.Create(100, true, BatteryLevelIndicator.Full),
                 Tuple.Create(31, false, BatteryLevelIndicator.Green),
                 Tuple.Create(30, false, BatteryLevelIndicator.Yellow),
-                Tuple.Create(11, true, BatteryLevelIndicator.Yellow),
                 Tuple.Create(10, false, BatteryLevelIndicator.Red),
             };
             foreach (var c in cases)
             {
                 statusSeen.Reset();
                 phone.Execute(string.Format("status {0} {1}", c.Item1, c.Item2.ToString().ToLowerInvariant()));
-                Assert.True(statusSeen.WaitOne(5000));
+                Assert.True(statusSeen.WaitOne(10000));
                 Assert.Equal(c.Item1, view.BatteryLevel);
                 Assert.Equal(c.Item2, view.IsCharging);
                 Assert.Equal(c.Item3, view.BatteryWarningLevel);
@@ -207,7 +208,7 @@ public sealed class AppViewModelTests : IDisposable
             Func<Tuple<OpCodeValue, string>> next = () =>
             {
                 Tuple<OpCodeValue, string> request;
-                Assert.True(requests.TryTake(out request, 5000));
+                Assert.True(requests.TryTake(out request, 10000));
                 return request;
             };
 

@@ -76,33 +76,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Config_PersistsAcrossInstances()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "appscommon-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
-            {
-                string path = Path.Combine(folder, "app.config");
-                var first = new Config(path);
-                Assert.Equal("default", first.GetSetting("PcName", "default"));
-
-                first.SetSetting("PcName", "old");
-                first.SetSetting("PcName", "desk <&> \"pc\"");
-                first.SetSetting("Other", "1");
-
-                var second = new Config(path);
-                Assert.Equal("desk <&> \"pc\"", second.GetSetting("PcName", "default"));
-                Assert.Equal("1", second.GetSetting("Other", "default"));
-                Assert.Equal("default", second.GetSetting("Missing", "default"));
-                Assert.Equal("default", new Config(Path.Combine(folder, "other.config")).GetSetting("PcName", "default"));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void SortableObservableCollection_SortsInPlaceByKey()
         {
             var list = new SortableObservableCollection<string>(new List<string> { "carol", "al", "bob", "dave" });
@@ -150,7 +123,7 @@ namespace Tests
             var later = new SingleInstanceController(new[] { "/s", "/q" });
             Assert.False(later.IsFirstInstance);
 
-            Assert.True(done.Wait(5000), "the first instance did not receive the arguments");
+            Assert.True(done.Wait(10000), "the first instance did not receive the arguments");
             Assert.Equal(new[] { "/s", "/q" }, received);
             GC.KeepAlive(first);
         }

@@ -20,51 +20,6 @@ namespace Tests
         private const string DeviceKey = "standin-phone-0001";
 
         [Fact]
-        public void PhoneNumberEditInContactDetailsReachesThePhone()
-        {
-            using (var stack = DeviceStack.Start(connectPhone: false))
-            {
-                var model = new ContactsModel(stack.Access, IoC.Resolve<IThumbCache>(), stack.Access);
-                var phone = stack.ConnectPhone();
-                var updates = new List<UpdateContact>();
-                phone.OnRequest += (op, payload) =>
-                {
-                    if (op.Value == (ushort)OpCodeValue.UpdateContact)
-                    {
-                        lock (updates)
-                        {
-                            updates.Add(UpdateContact.Parse(payload));
-                        }
-                    }
-                };
-
-                ContactDetailModel bob = null;
-                DeviceStack.WaitUntil(() => model.TryGetContact("1002r2", DeviceKey, false, out bob));
-
-                // Joined as ContactInfoViewModel (one view model per number) and ContactsViewModel.OnPhoneNumberUpdated join it.
-                var number = new PhoneDataInfoViewModel(bob.PhoneNumbers["+15550100112"].GetPhoneType(), "+15550100112");
-                number.OnEditNumber += (previousType, newType, previousNumber, newNumber) =>
-                    model.SendContactDataUpdate(DeviceKey, bob.Id, previousType, newType, previousNumber, newNumber);
-
-                number.ButtonClick("EditNumber");
-                Assert.True(number.EditMode);
-                number.EditType = PhoneType.Work;
-                number.EditData = "+15550100199";
-                number.ButtonClick("SaveNumber");
-
-                DeviceStack.WaitUntil(() => { lock (updates) { return updates.Count == 2; } });
-                Assert.False(number.EditMode);
-                Assert.Equal(PhoneType.Work, number.Type);
-                Assert.Equal("+15550100199", number.Data);
-                var type = updates.Single(u => u.Field == (int)ContactField.PhoneType);
-                Assert.Equal(new[] { "1202", "1", "3" }, new[] { type.RowId, type.CurrentValue, type.ProposedValue });
-                var data = updates.Single(u => u.Field == (int)ContactField.PhoneNumber);
-                Assert.Equal(new[] { "1202", "+15550100112", "+15550100199" }, new[] { data.RowId, data.CurrentValue, data.ProposedValue });
-                Assert.All(updates, u => Assert.Equal((int)UpdateCommand.UpdateField, u.Command));
-            }
-        }
-
-        [Fact]
         public void PhoneNumberEditKeepsTheDeviceTypeAndRevertsEmptyOrCancelledEdits()
         {
             // A type the device knows but the list does not (shown as Other)

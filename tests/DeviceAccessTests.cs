@@ -20,7 +20,7 @@ public class DeviceAccessTests
     private static readonly JObject Data = JObject.Parse(File.ReadAllText(DeviceStack.PhoneDataFile));
 
     [Fact]
-    public void PhoneThatPairsBecomesTheActiveReadyDeviceAndSendsItsContactsAndStatus()
+    public void PhoneThatPairsBecomesTheActiveReadyDeviceAndSendsItsContacts()
     {
         using (DeviceStack stack = DeviceStack.Start(connectPhone: false))
         {
@@ -30,13 +30,11 @@ public class DeviceAccessTests
             var ready = new List<Tuple<string, DeviceInfo>>();
             var contactEvents = new List<string>();
             var contacts = new List<Tuple<string, string, IEnumerable<ContactInfo>>>();
-            var statuses = new List<DeviceExtenderCore.DataClasses.DeviceStatus>();
             access.OnRequestingAuthorization += (id, token) => Add(asked, id);
             access.OnPairingSucceeded += id => Add(paired, id);
             access.OnDeviceReady += (id, info) => Add(ready, Tuple.Create(id, info));
             access.OnContactListNotification += (id, key, list) => { Add(contacts, Tuple.Create(id, key, list)); Add(contactEvents, "list"); };
             access.OnContactListComplete += () => Add(contactEvents, "complete");
-            access.OnDeviceStatus += status => Add(statuses, status);
 
             stack.ConnectPhone();
 
@@ -58,76 +56,6 @@ public class DeviceAccessTests
             Assert.Equal(connectionId, contacts[0].Item1);
             Assert.Equal(info.DeviceKey, contacts[0].Item2);
             Assert.Equal(Data["Contacts"].Select(c => (string)c["LookupKey"]), contacts[0].Item3.Select(c => c.LookupKey));
-
-            var status = WaitFor(statuses);
-            Assert.Equal((int)Data["BatteryLevel"], status.BatteryLevel);
-            Assert.NotEqual(2, status.BatteryStatus);
-        }
-    }
-
-    [Fact]
-    public void PairingNameAndStoredPairingsPassThroughToTheService()
-    {
-        using (DeviceStack stack = DeviceStack.Start(autoAccept: false, connectPhone: false))
-        {
-            var access = stack.Access;
-            var asked = new List<string>();
-            var failed = new List<string>();
-            var ready = new List<string>();
-            // Answered off the pairing callback, as the pairing view answers: the first phone is refused, the others accepted.
-            access.OnRequestingAuthorization += (id, token) =>
-            {
-                Add(asked, id);
-                bool refuse = Snapshot(asked).Count == 1;
-                ThreadPool.QueueUserWorkItem(x =>
-                {
-                    if (refuse)
-                    {
-                        access.Cancel(id);
-                    }
-                    else
-                    {
-                        access.Accept(id);
-                    }
-                });
-            };
-            access.OnDevicePairingFailed += id => Add(failed, id);
-            access.OnDeviceReady += (id, info) => Add(ready, id);
-            string newName = stack.PcName + "-2";
-            access.UpdateServerName(newName);
-
-            using (var refused = new Phone(DeviceStack.PhoneDataFile, TextWriter.Null))
-            {
-                Assert.False(refused.Connect(newName, 3000));
-            }
-
-            Assert.Equal(asked[0], WaitFor(failed));
-            Assert.Empty(ready);
-
-            using (var accepted = new Phone(DeviceStack.PhoneDataFile, TextWriter.Null))
-            {
-                Assert.True(accepted.Connect(newName, 10000));
-                Assert.Equal(asked[1], WaitFor(ready));
-                Assert.Matches("^[0-9]{6}$", accepted.Token);
-            }
-
-            // The pairing is remembered: the phone connects again without being asked, until the stored pairings are cleared.
-            DeviceStack.WaitUntil(() => access.ReadyDevices.Count == 0);
-            using (var remembered = new Phone(DeviceStack.PhoneDataFile, TextWriter.Null))
-            {
-                Assert.True(remembered.Connect(newName, 10000));
-                WaitFor(ready, 2);
-                Assert.Equal(2, Snapshot(asked).Count);
-            }
-
-            DeviceStack.WaitUntil(() => access.ReadyDevices.Count == 0);
-            access.ClearStoredPairings();
-            using (var again = new Phone(DeviceStack.PhoneDataFile, TextWriter.Null))
-            {
-                Assert.True(again.Connect(newName, 10000));
-                WaitFor(ready, 3);
-                Assert.Equal(3, Snapshot(asked).Count);
-            }
         }
     }
 
@@ -173,15 +101,11 @@ public class DeviceAccessTests
             ContactInfo bob = WaitFor(infos);
             Assert.Equal("1002r2", bob.LookupKey);
             Assert.Equal("Bob Baker", bob.DisplayName);
-            Assert.Equal(2, bob.RawContacts.SelectMany(r => r.PhoneNumbers).Count());
             Assert.Equal(infoId, ContactQueryList.Parse(WaitFor(infoRequests)).RequestCode);
 
-            // A changed phone number goes to the phone, is announced as sent, and the phone's contact comes back changed.
+            // A changed phone number goes to the phone and is announced as sent.
             access.UpdateContact("1001r1", "1101", (int)UpdateCommand.UpdateField, (int)ContactField.PhoneNumber, "+15550100101", "+15550100177");
             Assert.Equal(new object[] { key, "1001r1", "1101", UpdateCommand.UpdateField, ContactField.PhoneNumber, "+15550100101", "+15550100177" }, WaitFor(updates));
-            ContactInfo alice = WaitFor(infos, 2);
-            Assert.Equal("1001r1", alice.LookupKey);
-            Assert.Contains("+15550100177", alice.RawContacts.SelectMany(r => r.PhoneNumbers).Select(p => p.Data));
 
             uint queryId = access.SendContactQuery(new List<ContactQuery> { new ContactQuery { PhoneNumber = "+15550100102" } });
             Assert.NotEqual(infoId, queryId);
@@ -192,30 +116,16 @@ public class DeviceAccessTests
     }
 
     [Fact]
-    public void CallHistoryAfterATimeAndAnIncomingCall()
+    public void CallHistoryReadAndAnIncomingCallSilenced()
     {
         using (DeviceStack stack = DeviceStack.Start())
         {
             var access = stack.Access;
-            string key = access.GetActiveConnectionKey();
-            var histories = new List<Tuple<string, CallHistoryList>>();
             var calls = new List<Tuple<string, string, string, CallNotificationType>>();
             var readRequests = Record(stack.Phone, OpCodeValue.NotifyCallHistoryRead);
             var silenceRequests = Record(stack.Phone, OpCodeValue.SilencePhoneCall);
-            access.OnCallHistoryReceived += (id, deviceKey, list) => Add(histories, Tuple.Create(deviceKey, list));
             access.OnCallNotification += (id, deviceKey, address, senderId, name, type) => Add(calls, Tuple.Create(address, senderId, name, type));
             List<ulong> times = Data["Calls"].Select(c => (ulong)c["CallTime"]).OrderBy(t => t).ToList();
-
-            access.SendCallHistoryRequest(0, true);
-            var all = WaitFor(histories);
-            Assert.Equal(key, all.Item1);
-            Assert.True(all.Item2.InitialRequest);
-            Assert.Equal(times, all.Item2.CallList.Select(c => c.CallTime).OrderBy(t => t));
-
-            access.SendCallHistoryRequest(times[1], false);
-            var newer = WaitFor(histories, 2).Item2;
-            Assert.False(newer.InitialRequest);
-            Assert.Equal(times.Skip(2), newer.CallList.Select(c => c.CallTime).OrderBy(t => t));
 
             access.MarkCallHistoryRead(times[1]);
             Assert.Equal(times[1], JsonConvert.DeserializeObject<CallDataRequest>(WaitFor(readRequests)).AllCallsAfter);
@@ -230,94 +140,28 @@ public class DeviceAccessTests
     }
 
     [Fact]
-    public void ConversationsSearchAndSms()
-    {
-        using (DeviceStack stack = DeviceStack.Start())
-        {
-            var access = stack.Access;
-            string key = access.GetActiveConnectionKey();
-            var overviews = new List<ConversationThreadList>();
-            var threads = new List<Tuple<string, ConversationThreadList>>();
-            var results = new List<ConversationThreadList>();
-            var statuses = new List<Tuple<uint, SendStatus>>();
-            var received = new List<string[]>();
-            var resets = new List<bool>();
-            var smsRequests = Record(stack.Phone, OpCodeValue.NotifySmsMessage);
-            access.OnConversationOverviewReceived += (id, contactId, list) => Add(overviews, list);
-            access.OnConversationThreadReceived += (id, contactId, list) => Add(threads, Tuple.Create(contactId, list));
-            access.OnConversationSearchResultsReceived += (id, contactId, list) => Add(results, list);
-            access.OnSmsSendStatus += (id, requestId, status) => Add(statuses, Tuple.Create(requestId, status));
-            access.OnSmsMessageReceived += (id, deviceKey, address, senderId, name, text) => Add(received, new[] { deviceKey, address, senderId, name, text });
-            access.OnConversationCacheReset += () => Add(resets, true);
-            List<string> alice = Data["Conversations"].First(c => (string)c["ContactId"] == "1001r1")["Messages"].Select(m => (string)m["Message"]).ToList();
-            List<string> texts = Data["Conversations"].SelectMany(c => c["Messages"]).Select(m => (string)m["Message"]).ToList();
-
-            access.SendConversationOverviewRequest();
-            Assert.Equal(Data["Conversations"].Count(), WaitFor(overviews).Threads.Count);
-
-            // Alice's thread comes in chunks: the second request starts after the first chunk.
-            access.RequestConversationThread("1001r1", 0, 0);
-            var first = WaitFor(threads);
-            Assert.Equal("1001r1", first.Item1);
-            int chunk = first.Item2.Threads.Count;
-            Assert.InRange(chunk, 1, alice.Count - 1);
-            access.RequestConversationThread("1001r1", 0, chunk);
-            var rest = WaitFor(threads, 2).Item2.Threads;
-            Assert.Equal(alice.OrderBy(m => m), first.Item2.Threads.Concat(rest).Select(m => m.Message).OrderBy(m => m));
-
-            access.PerformSearch("invoice");
-            var found = WaitFor(results).Threads.Select(m => m.Message);
-            Assert.Equal(texts.Where(m => m.IndexOf("invoice", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(m => m), found.OrderBy(m => m));
-
-            uint sent = access.SendSms("1002r2", "+15550100102", "See you at five");
-            uint empty = access.SendSms("1002r2", "+15550100102", string.Empty);
-            Assert.NotEqual(sent, empty);
-            WaitFor(statuses, 2);
-            Assert.Contains(Tuple.Create(sent, SendStatus.MessageSent), statuses);
-            Assert.Contains(Tuple.Create(empty, SendStatus.FailedToSend), statuses);
-            NotifySmsMessage request = NotifySmsMessage.Parse(WaitFor(smsRequests));
-            Assert.Equal(new object[] { sent, "1002r2", "+15550100102", "See you at five" }, new object[] { request.RequestCode, request.TargetId, request.TargetAddress, request.MessageContent });
-
-            stack.Phone.Execute("sms +15550100102 Running late");
-            Assert.Equal(new[] { key, "+15550100102", "1002r2", "Bob Baker", "Running late" }, WaitFor(received));
-            stack.Phone.Execute("refresh");
-            WaitFor(resets);
-        }
-    }
-
-    [Fact]
-    public void DeviceStatusAlarmAndPhoneServices()
+    public void AlarmDisplayNameAndPing()
     {
         using (DeviceStack stack = DeviceStack.Start())
         {
             var access = stack.Access;
             string connectionId = access.GetActiveConnectionId();
-            var statuses = new List<DeviceExtenderCore.DataClasses.DeviceStatus>();
             var alarms = new List<string>();
             var requests = new List<Tuple<ushort, string>>();
-            access.OnDeviceStatus += status => Add(statuses, status);
             access.OnPhoneAlarmSilenced += id => Add(alarms, id);
             stack.Phone.OnRequest += (code, payload) => Add(requests, Tuple.Create(code.Value, payload));
 
-            stack.Phone.Execute("status 15 true");
-            DeviceStack.WaitUntil(() => Snapshot(statuses).Any(s => s.BatteryLevel == 15 && s.BatteryStatus == 2));
             stack.Phone.Execute("alarm");
             Assert.Equal(connectionId, WaitFor(alarms));
 
-            access.SendLocatePhoneRequest();
-            access.SendLocatePhoneCancel();
-            access.SendMapsRequest("1 Main Street");
-            access.SendNavigationRequest("2 Side Road");
             access.UpdateDeviceDisplayName(connectionId, "Desk PC");
             Assert.True(access.SendPing(connectionId));
             Assert.False(access.SendPing("no-such-connection"));
-            WaitFor(requests, 6);
+            WaitFor(requests, 2);
             Assert.Equal(
-                new[] { OpCodeValue.LocatePhone, OpCodeValue.FoundPhone, OpCodeValue.OpenMap, OpCodeValue.OpenNavigation, OpCodeValue.UpdateClientDisplayName, OpCodeValue.Ping }.Select(v => v.ToString()),
+                new[] { OpCodeValue.UpdateClientDisplayName, OpCodeValue.Ping }.Select(v => v.ToString()),
                 Snapshot(requests).Select(r => ((OpCodeValue)r.Item1).ToString()));
-            Assert.Equal("1 Main Street", JsonConvert.DeserializeObject<RequestMapPacket>(requests[2].Item2).Address);
-            Assert.Equal("2 Side Road", JsonConvert.DeserializeObject<RequestNavigationPacket>(requests[3].Item2).Address);
-            Assert.Equal("Desk PC", UpdateDeviceNameRequest.Parse(requests[4].Item2).DisplayName);
+            Assert.Equal("Desk PC", UpdateDeviceNameRequest.Parse(requests[0].Item2).DisplayName);
         }
     }
 

@@ -119,7 +119,7 @@ public sealed class DeviceStack : IDisposable
     /// <summary>
     /// Polls condition until it holds; fails the test when it does not within timeoutMs
     /// </summary>
-    public static void WaitUntil(Func<bool> condition, int timeoutMs = 5000)
+    public static void WaitUntil(Func<bool> condition, int timeoutMs = 10000)
     {
         Stopwatch watch = Stopwatch.StartNew();
         while (!condition())

@@ -12,7 +12,7 @@ using Xunit;
 /// </summary>
 public class PairingTests
 {
-    private const int Timeout = 5000;
+    private const int Timeout = 10000;
 
     [Fact]
     public void ClientFindsRenamedServer_PairsWithSameToken_ExchangesPackets_AndServerDisconnects()

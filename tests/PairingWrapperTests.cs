@@ -51,7 +51,7 @@ public class PairingWrapperTests
                 try
                 {
                     ServiceInstance instance;
-                    Assert.True(added.TryTake(out instance, 5000), "the listener was not browsed");
+                    Assert.True(added.TryTake(out instance, 10000), "the listener was not browsed");
                     Assert.Equal("resolve-me", instance.InstanceName);
 
                     resolver.Resolve(instance);

@@ -25,7 +25,7 @@ namespace PhoneExtender.Conv
                 batteryWidth = maxWidth;
             }
  
-            return batteryWidth;
+            return (double)batteryWidth;
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
