@@ -633,26 +633,26 @@ static iap_status cmd_allow(void *connection)
     return IAP_NO_ERROR;
 }
 
-static iap_status cmd_deny(void *connection)
+/* Deny ('D') or Cancel ('C'): the listener side refuses and tells the client; a client answers for itself. */
+static iap_status refuse(void *connection, char frame, enum conn_state outcome)
 {
-    conn_t *c = decide(connection, ST_DENIED);
+    conn_t *c = decide(connection, outcome);
     if (!c)
-        return client_answer(connection, 'D');
-    send_frame(c, 'D', NULL);
-    raise_outcome(c, ST_DENIED);
+        return client_answer(connection, frame);
+    send_frame(c, frame, NULL);
+    raise_outcome(c, outcome);
     command_done(c);
     return IAP_NO_ERROR;
 }
 
+static iap_status cmd_deny(void *connection)
+{
+    return refuse(connection, 'D', ST_DENIED);
+}
+
 static iap_status cmd_cancel(void *connection)
 {
-    conn_t *c = decide(connection, ST_CANCELED);
-    if (!c)
-        return client_answer(connection, 'C');
-    send_frame(c, 'C', NULL);
-    raise_outcome(c, ST_CANCELED);
-    command_done(c);
-    return IAP_NO_ERROR;
+    return refuse(connection, 'C', ST_CANCELED);
 }
 
 static iap_status cmd_try_passcode(void *connection, const w16 *passcode)
