@@ -261,6 +261,7 @@ public sealed class ModelTests : IDisposable
     public void UpdateModelChecksTheFeedNamedInTheSettings()
     {
         var version = typeof(UpdateModel).Assembly.GetName().Version;
+        Assert.NotEqual(new Version(0, 0, 0, 0), version);
         IUpdateModel model = this.ResolveUpdateModel();
         var changes = new List<UpdateStatus>();
         model.OnStatusChanged += s => { lock (changes) { changes.Add(s); } };

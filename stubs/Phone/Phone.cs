@@ -73,7 +73,7 @@ namespace PhoneStandIn
         }
 
         /// <summary>
-        /// Raised for every packet from the PC, after it was answered
+        /// Raised for every packet from the PC, before it is answered
         /// </summary>
         public event Action<OpCodeBase, string> OnRequest = (code, payload) => { };
 
@@ -311,6 +311,7 @@ namespace PhoneStandIn
         private void Browser_OnNewPacket(OpCodeBase code, string payload)
         {
             this.output.WriteLine("<- {0} ({1} chars)", (OpCodeValue)code.Value, payload == null ? 0 : payload.Length);
+            this.OnRequest(code, payload);
             try
             {
                 lock (this.dataLock)
@@ -322,8 +323,6 @@ namespace PhoneStandIn
             {
                 this.output.WriteLine("Request {0} not answered: {1}", (OpCodeValue)code.Value, e.Message);
             }
-
-            this.OnRequest(code, payload);
         }
 
         /// <summary>

@@ -21,8 +21,8 @@ namespace AppsCommon.IoC
 	{
 		/// <summary>
 		/// Registers an existing object as the implementation of T. The object is taken as it is
-		/// (App.xaml.cs registers one device access object, held as one interface, under each of
-		/// the interfaces it implements) and cast to T on Resolve.
+		/// (App.xaml.cs registers one device access object under each of the interfaces it
+		/// implements) and cast to T on Resolve.
 		/// </summary>
 		public static void RegisterInstance<T>(object instance)
 		{
