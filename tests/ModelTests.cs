@@ -161,8 +161,6 @@ public sealed class ModelTests : IDisposable
             phone.Execute("ring +15550100105");
             phone.Execute("hangup +15550100105");
             DeviceStack.WaitUntil(() => added.Count == 2);
-            // (The phone raises OnRequest after its answer.)
-            DeviceStack.WaitUntil(() => { lock (historyRequests) { return historyRequests.Any(r => !r.InitialRequest); } });
             Assert.Equal(1796006000000UL, historyRequests.Single(r => !r.InitialRequest).AllCallsAfter);
             Assert.Equal("+15550100105", added[1].Single().PhoneNumber);
             Assert.Equal(1u, model.UnreadCalls);
