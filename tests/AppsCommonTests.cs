@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SortableObservableCollection_SortsInPlaceByKey()
+        public void SortableObservableCollection_SortsInPlaceByKeyAndInsertsARangeAtItsIndex()
         {
             var list = new SortableObservableCollection<string>(new List<string> { "carol", "al", "bob", "dave" });
 
@@ -88,6 +88,9 @@ namespace Tests
 
             list.Sort(s => s.Substring(1), StringComparer.Ordinal);
             Assert.Equal(new[] { "carol", "dave", "al", "bob" }, list.ToArray());
+
+            list.InsertRange(new List<string> { "x", "y" }, 1);
+            Assert.Equal(new[] { "carol", "x", "y", "dave", "al", "bob" }, list.ToArray());
         }
 
         private class ClickViewModel : IButtonViewModel

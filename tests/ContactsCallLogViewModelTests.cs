@@ -40,6 +40,7 @@ namespace Tests
             number.ButtonClick("SaveNumber");
             Assert.Equal(new[] { "12,12,5550100,5550101" }, edits);
             Assert.Equal("5550101", number.Data);
+            Assert.Equal((PhoneType)12, number.Type);
 
             // An emptied number sends nothing and puts the edit fields back
             number.ButtonClick("EditNumber");
@@ -79,6 +80,9 @@ namespace Tests
             Assert.False(phone.InEditMode);
             phone.Type = PhoneType.Work;
             phone.ButtonClick("EditPhone");
+            // Delete names the saved entry, not an edit that was never saved
+            phone.Data = "5550199";
+            phone.Type = PhoneType.Home;
             phone.ButtonClick("DeletePhone");
 
             email.SelectionChange("EditEmailType");
@@ -87,6 +91,7 @@ namespace Tests
             email.ButtonClick("EditEmail");
             email.Data = "b@example.com";
             email.ButtonClick("EditEmail");
+            email.Data = "c@example.com";
             email.ButtonClick("DeleteEmail");
 
             Assert.Equal(

@@ -184,9 +184,16 @@ namespace Tests
                 Assert.Equal(SendingStatus.Sent, sent.SendingStatus);
                 Assert.Contains(failed, statusChanges);
 
-                // An incoming SMS goes into its thread and raises the unread count.
+                // An incoming SMS goes into its thread and raises the unread count; a reader part way through the items
+                // meanwhile reads on undisturbed.
+                IEnumerator<IMessagingThreadItem> reading = bob.Items.GetEnumerator();
+                Assert.True(reading.MoveNext());
                 phone.Execute("sms +15550100102 Are you there?");
                 DeviceStack.WaitUntil(() => bob.Items.Any(i => i.Message == "Are you there?"));
+                while (reading.MoveNext())
+                {
+                }
+
                 Assert.Equal(ThreadItemType.Received, bob.Items.Last().ItemType);
                 Assert.Equal(3, bob.UnreadCount);
                 Assert.Equal("Are you there?", bob.OverviewMessage);
@@ -233,11 +240,15 @@ namespace Tests
                 ContactComboItem mobile = toContact.ContactNumbers.Single(c => c.Number == "+15550100102");
                 dispatcher.Run(() => mobile.ButtonClick(mobile.Number));
                 Assert.Equal("1002r2", toContact.Addresses.Single().ContactId);
+                // A number typed after the pick is a recipient of its own.
+                toContact.SendAddress = "+15550166666";
                 toContact.SmsMessage = "Meeting moved";
                 dispatcher.Run(() => toContact.ButtonClick("Send"));
                 DeviceStack.WaitUntil(() => contactClosed);
+                Assert.Equal(new[] { "1002r2", string.Empty }, toContact.Addresses.Select(a => a.ContactId));
                 Assert.Equal(SendingStatus.Sent, toContact.MessageSendStatus);
                 Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetId\":\"1002r2\"") && r.Value.Contains("Meeting moved"));
+                Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetAddress\":\"+15550166666\"") && r.Value.Contains("Meeting moved"));
 
                 // Typed numbers: resolved through a contact query, then one send each.
                 SendSmsViewModel toNumbers = new SendSmsViewModel(dispatcher);

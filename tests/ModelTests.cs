@@ -113,6 +113,11 @@ public sealed class ModelTests : IDisposable
             Assert.Equal(PhoneType.Work, bob.PhoneNumbers["+15550100122"].GetPhoneType());
             Assert.False(bob.PhoneNumbers.ContainsKey("+15550100102"));
 
+            // A number edited to one the contact already has takes its place.
+            stack.Access.UpdateContact("1002r2", "1202", (int)UpdateCommand.UpdateField, (int)ContactField.PhoneNumber, "+15550100112", "+15550100122");
+            Assert.Equal(1202, bob.PhoneNumbers["+15550100122"].Row);
+            Assert.False(bob.PhoneNumbers.ContainsKey("+15550100112"));
+
             // Edits sent through the device (as the edit view does) are applied to the model at once ...
             ContactDetailModel alice = model.GetContactDetailsByDevice(DeviceKey).Single(c => c.Id == "1001r1");
             stack.Access.UpdateContact("1001r1", "1102", (int)UpdateCommand.DeleteField, (int)ContactField.EmailAddress, "alice@example.com", string.Empty);
@@ -158,9 +163,19 @@ public sealed class ModelTests : IDisposable
             Assert.Equal(0u, model.UnreadCalls);
 
             // A call that ends brings a request for the calls after the newest one; the new incoming call is unread.
+            // A reader part way through the history meanwhile reads on undisturbed.
+            IEnumerator<ICallLogItem> reading = model.CallHistory.GetEnumerator();
+            Assert.True(reading.MoveNext());
             phone.Execute("ring +15550100105");
             phone.Execute("hangup +15550100105");
             DeviceStack.WaitUntil(() => added.Count == 2);
+            int read = 1;
+            while (reading.MoveNext())
+            {
+                read++;
+            }
+
+            Assert.Equal(6, read);
             Assert.Equal(1796006000000UL, historyRequests.Single(r => !r.InitialRequest).AllCallsAfter);
             Assert.Equal("+15550100105", added[1].Single().PhoneNumber);
             Assert.Equal(1u, model.UnreadCalls);

@@ -15,7 +15,7 @@ public class PairingTests
     private const int Timeout = 10000;
 
     [Fact]
-    public void ClientFindsRenamedServer_PairsWithSameToken_ExchangesPackets_AndServerDisconnects()
+    public void ClientFindsRenamedServer_PairsWithSameToken_ExchangesPackets_AndServerDisconnects_ThenSeesItsTwin()
     {
         using (var rig = new Rig())
         {
@@ -54,6 +54,19 @@ public class PairingTests
             rig.Server.Disconnect(connectionId);
             rig.WaitForDisconnect(connectionId);
             Assert.True(client.Disconnected.Wait(Timeout), "client not told of the disconnect");
+
+            // A second server on the same settings advertises the same serviceId: the client still reports it.
+            var twin = new DalriZoService("teleportext", rig.ConfigPath);
+            try
+            {
+                Assert.Equal(ServerStartStatus.Success, twin.SdkInitialize("PairingTestsApp"));
+                Assert.Equal(ServerStartStatus.Success, twin.Initialize(rig.Name + "-twin"));
+                Assert.Equal(id, client.WaitForInstance(rig.Name + "-twin"));
+            }
+            finally
+            {
+                twin.Destroy();
+            }
         }
     }
 
@@ -124,7 +137,7 @@ public class PairingTests
             Environment.SetEnvironmentVariable("IAP_STANDIN_DIR", this.dir);
 
             this.Name = "pc-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            this.Server = new DalriZoService("teleportext", Path.Combine(this.dir, "server.config"));
+            this.Server = new DalriZoService("teleportext", this.ConfigPath);
             this.Server.OnDeviceRequestingAuthorization += (id, token) =>
             {
                 this.AuthorizationId = id;
@@ -139,6 +152,8 @@ public class PairingTests
         }
 
         public DalriZoService Server { get; }
+
+        public string ConfigPath => Path.Combine(this.dir, "server.config");
 
         public string Name { get; }
 

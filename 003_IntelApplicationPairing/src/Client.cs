@@ -44,7 +44,7 @@ namespace Intel.ApplicationPairing
         /// Joins the runtime type name and the status, with each followed by ": ". The status is
         /// written by its enum name.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(this.GetType().ToString());
@@ -82,7 +82,7 @@ namespace Intel.ApplicationPairing
         /// <summary>
         /// Produces "type name: status: state", using the enum names of both values.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(this.GetType().ToString());
@@ -277,6 +277,8 @@ namespace Intel.ApplicationPairing
     /// <seealso cref="ServiceInstance"/>
     public sealed class ScopedSdkInstance : IDisposable
     {
+        private bool _disposed;
+
         /// <summary>
         /// Instantiates this class and checks to see if the motherboard package
         /// supports the IAP Client SDK based on the reported version number.
@@ -315,6 +317,13 @@ namespace Intel.ApplicationPairing
         /// </summary>
         public void Dispose()
         {
+            // A second Dispose of the same instance does nothing, so one Initialize gets one
+            // Uninitialize.
+            if (_disposed)
+            {
+                return;
+            }
+            _disposed = true;
             // Uninitialize runs before finalization is suppressed, so the finalizer does not
             // uninitialize a second time for this instance.
             SdkInstance.Uninitialize();

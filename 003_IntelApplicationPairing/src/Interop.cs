@@ -371,7 +371,7 @@ namespace Intel.ApplicationPairing
         /// Relies on Connection being non-null, since the connection's ToString is called without a
         /// check.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(this.GetType().ToString());

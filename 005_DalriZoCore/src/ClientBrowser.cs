@@ -38,7 +38,11 @@ namespace DalriZoCore
             // The settings are loaded first because InitializeStorage reads and writes the store
             // and identity monikers through them.
             config = new ClientConfig(configPath);
-            this.InitializeStorage();
+            // Without a valid store and identity nothing is browsed, so Pair is never reached.
+            if (!this.InitializeStorage())
+            {
+                return;
+            }
 
             // All handlers are attached before Start, so instances found as soon as browsing
             // begins are recorded.
@@ -84,6 +88,16 @@ namespace DalriZoCore
             // The indexer throws KeyNotFoundException when the id is not currently listed, for
             // instance after its service was removed.
             Intel.ApplicationPairing.ServiceInstance instance = serviceInstances[id];
+            // A connection from an earlier Pair is detached and closed, so its events stop.
+            if (clientConnection != null)
+            {
+                clientConnection.OnNewPacket -= ClientConnection_OnNewPacket;
+                clientConnection.OnPairRequest -= ClientConnection_OnPairRequest;
+                clientConnection.OnClientConnected -= ClientConnection_OnClientConnected;
+                clientConnection.OnClientDisconnected -= ClientConnection_OnClientDisconnected;
+                clientConnection.OnEnterPin -= ClientConnection_OnEnterPin;
+                clientConnection.Close();
+            }
             // The connection uses the identity moniker that InitializeStorage made sure exists.
             clientConnection = new ClientConnection(config.IdentityMoniker, instance);
             clientConnection.OnNewPacket += ClientConnection_OnNewPacket;
@@ -202,9 +216,8 @@ namespace DalriZoCore
 
         void OnInstanceAdd(object sender, BrowserEventArgs e)
         {
-            // Dictionary.Add throws ArgumentException if an instance with this serviceId is
-            // already held.
-            serviceInstances.Add(e.ServiceInstance["serviceId"], e.ServiceInstance);
+            // An instance reported again under a serviceId already held replaces the earlier one.
+            serviceInstances[e.ServiceInstance["serviceId"]] = e.ServiceInstance;
             this.NotifyInstanceChanged(InstanceChangeType.Add, e.ServiceInstance);
         }
         #endregion Notification wrappers

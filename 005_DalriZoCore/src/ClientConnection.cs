@@ -146,8 +146,10 @@ namespace DalriZoCore
             catch (Exception e)
             {
                 // Any failure, whether from the Connection constructor, Initialize or Pair, is
-                // logged and rethrown unchanged, so the caller never receives a half-built object.
+                // logged and rethrown unchanged, so the caller never receives a half-built object;
+                // a connection already created is closed first.
                 Log.LogError(e);
+                this.Close();
                 throw;
             }
         }
@@ -165,7 +167,16 @@ namespace DalriZoCore
             this.GeneratedId = Guid.NewGuid().ToString();
             Log.LogInformation("New client connection uses generated connection id of: " + this.GeneratedId);
 
-            this.Initialize(true);
+            try
+            {
+                this.Initialize(true);
+            }
+            catch
+            {
+                // the connection created above is closed before the exception propagates
+                this.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -414,11 +425,16 @@ namespace DalriZoCore
                 while (true)
                 {
                     byte[] headerbuffer = new byte[7];
-                    // Read fills up to 7 bytes; the code treats a zero-byte result as the end of
-                    // the stream.
+                    // Read fills up to 7 bytes; a header that arrives in pieces is completed by
+                    // further reads, and a stream that ends before all 7 bytes came is treated as
+                    // ended.
                     int headerBytesRead = this.dataStream.Read(headerbuffer);
+                    for (int read = headerBytesRead; read > 0 && headerBytesRead < headerbuffer.Length; headerBytesRead += read)
+                    {
+                        read = this.dataStream.Read(headerbuffer, headerBytesRead, headerbuffer.Length - headerBytesRead);
+                    }
 
-                    if (headerbuffer == null || headerBytesRead == 0)
+                    if (headerbuffer == null || headerBytesRead < headerbuffer.Length)
                     {
                         Log.LogError("Blocking read for connection has returned empty buffer for client: " + this.GeneratedId);
                         // Disconnect is raised on a pool thread rather than here, so a handler

@@ -323,7 +323,11 @@ namespace DalriZoCore
 
                 lock (this.clientDictionary)
                 {
-                    conn = this.clientDictionary[id];
+                    // the client may have dropped since its id was collected
+                    if (!this.clientDictionary.TryGetValue(id, out conn))
+                    {
+                        return;
+                    }
                 }
 
                 this.RemoveConnection(id);

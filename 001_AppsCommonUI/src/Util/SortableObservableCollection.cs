@@ -80,7 +80,7 @@ namespace AppsCommon.UI.Util
 
 			foreach (T item in insertList)
 			{
-				this.Insert(0, item);
+				this.Insert(index++, item);
 			}
 
 			suppressNotify = false;

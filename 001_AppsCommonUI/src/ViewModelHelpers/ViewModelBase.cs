@@ -140,10 +140,12 @@ namespace AppsCommon.UI.ViewModelHelpers
 		/// <param name="propertyName">the name of the property as a string</param>
 		protected void NotifyPropertyChanged(string propertyName)
 		{
-			// With no subscribers the field is null, so nothing is raised.
-			if (propertyChanged != null)
+			// With no subscribers the field is null, so nothing is raised. The field is read once, since
+			// another thread may remove the last subscriber between the check and the call.
+			PropertyChangedEventHandler handler = propertyChanged;
+			if (handler != null)
 			{
-				propertyChanged.Invoke(this, new PropertyChangedEventArgs(propertyName));
+				handler.Invoke(this, new PropertyChangedEventArgs(propertyName));
 			}
 		}
 

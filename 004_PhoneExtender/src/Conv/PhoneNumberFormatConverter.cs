@@ -32,7 +32,8 @@ namespace PhoneExtender.Conv
 
             if (strippedNumber.Length <= "8675551212".Length)
             {
-                return Regex.Replace(phoneNumber, @"(\d{3})(\d{3})(\d{4})$", "$1.$2.$3");
+                // a ten-digit number is formatted from its digits alone; a shorter one keeps its separators
+                return Regex.Replace(strippedNumber.Length == "8675551212".Length ? strippedNumber : phoneNumber, @"(\d{3})(\d{3})(\d{4})$", "$1.$2.$3");
             }
 
             if (strippedNumber.Length >= "8675551212".Length + 1)

@@ -14,21 +14,23 @@ namespace PhoneExtender.Models
 
         public void UpdateAutoStart(bool enabled)
         {
-            var key = Registry.CurrentUser.OpenSubKey(KeyPath, true);
-            if (key != null)
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath, true))
             {
-                var value = key.GetValue(KeyValueName);
-                if (enabled)
+                if (key != null)
                 {
-                    // Set the application path
-                    key.SetValue(KeyValueName, String.Format(@"""{0}"" /s", GetFullApplicationPath()));
-                }
-                else
-                {
-                    // Remove the application path, only if it currently exists
-                    if (value != null)
+                    var value = key.GetValue(KeyValueName);
+                    if (enabled)
                     {
-                        key.DeleteValue(KeyValueName);
+                        // Set the application path
+                        key.SetValue(KeyValueName, String.Format(@"""{0}"" /s", GetFullApplicationPath()));
+                    }
+                    else
+                    {
+                        // Remove the application path, only if it currently exists
+                        if (value != null)
+                        {
+                            key.DeleteValue(KeyValueName);
+                        }
                     }
                 }
             }
@@ -36,19 +38,21 @@ namespace PhoneExtender.Models
 
         public bool IsAutoStartEnabled()
         {
-            var key = Registry.CurrentUser.OpenSubKey(KeyPath, false);
-            if (key != null)
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath, false))
             {
-                var value = key.GetValue(KeyValueName);
-                if (value != null)
+                if (key != null)
                 {
-                    var valueStr = value as string;
-                    if (!string.IsNullOrEmpty(valueStr))
+                    var value = key.GetValue(KeyValueName);
+                    if (value != null)
                     {
-                        var fullPath = GetFullApplicationPath();
-                        if(valueStr.ToUpper().Contains(fullPath.ToUpper()))
+                        var valueStr = value as string;
+                        if (!string.IsNullOrEmpty(valueStr))
                         {
-                            return true;
+                            var fullPath = GetFullApplicationPath();
+                            if(valueStr.ToUpper().Contains(fullPath.ToUpper()))
+                            {
+                                return true;
+                            }
                         }
                     }
                 }

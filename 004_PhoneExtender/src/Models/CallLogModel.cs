@@ -144,13 +144,13 @@ namespace PhoneExtender.Models
                 newItem.ContactId = i.ContactId;
                 newItem.Type = (CallLogItemType)i.Type;
                 
-                if (!callList.InitialRequest && newItem.Type == CallLogItemType.IncomingCall)
-                { 
-                    this.unreadCalls++;
-                }
-
                 lock (synchLock)
                 {
+                    if (!callList.InitialRequest && newItem.Type == CallLogItemType.IncomingCall)
+                    { 
+                        this.unreadCalls++;
+                    }
+
                     this.callHistory.Add(newItem);
                 }
 

@@ -163,7 +163,7 @@ namespace PhoneExtender.Models
                         {
                             emailData.Data = newValue;
                             this.EmailAddresses.Remove(oldValue);
-                            this.EmailAddresses.Add(newValue, emailData);
+                            this.EmailAddresses[newValue] = emailData;
                         }
 
                         break;
@@ -177,7 +177,7 @@ namespace PhoneExtender.Models
                         {
                             phoneData.Data = newValue;
                             this.PhoneNumbers.Remove(oldValue);
-                            this.PhoneNumbers.Add(newValue, phoneData);
+                            this.PhoneNumbers[newValue] = phoneData;
                         }
 
                         break;

@@ -307,7 +307,7 @@ namespace PhoneExtender.Models
             lock (this.contactDictionaryLock)
             {
                 var list = this.GetContactDetailsByDevice(deviceKey);
-                var contact = list.SingleOrDefault(c => c.Id.Equals(contactId));
+                var contact = list?.SingleOrDefault(c => c.Id.Equals(contactId));
                 if (contact != null)
                 {
                     long rowId = -1;
@@ -420,7 +420,7 @@ namespace PhoneExtender.Models
                     var path = string.Empty;
                     (contactList as List<ContactInfo>).ForEach(c =>
                     {
-                        if ((c.ImageId > 0) && !this.thumbCache.GetImagePath(c.LookupKey, this.lastDeviceKey, out path))
+                        if ((c.ImageId > 0) && !this.thumbCache.GetImagePath(c.LookupKey, deviceKey, out path))
                         {
                             requestList.Add(c.LookupKey);
                         }
@@ -451,7 +451,7 @@ namespace PhoneExtender.Models
             lock (this.contactDictionaryLock)
             {
                 var list = this.GetContactDetailsByDevice(deviceKey);
-                var contact = list.SingleOrDefault(c => c.Id.Equals(contactId));
+                var contact = list?.SingleOrDefault(c => c.Id.Equals(contactId));
 
                 if (contact != null)
                 {

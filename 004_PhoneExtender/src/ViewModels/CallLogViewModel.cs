@@ -291,8 +291,8 @@ namespace PhoneExtender.ViewModels
                     listToAdd.Add(vm);
                 });
 
-            // Sort list with OrderBy function
-            List<CallLogItemViewModel> sortedList = listToAdd.OrderBy(v => v.Timestamp).ToList();
+            // Sort list newest first, as InitializeCallLog does
+            List<CallLogItemViewModel> sortedList = listToAdd.OrderByDescending(v => v.Timestamp).ToList();
 
             // Use new list of items in InsertRange function with the start to insert at the beginning of the collection
             this.dispatcher.BeginInvoke(

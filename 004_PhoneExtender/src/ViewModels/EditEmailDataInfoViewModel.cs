@@ -129,7 +129,7 @@ namespace PhoneExtender.ViewModels
         {
             if (propertyName.Equals("DeleteEmail"))
             {
-                _onEmailDeleted((int)Type, Data);
+                _onEmailDeleted(previousType, previousData);
             }
             if (propertyName.Equals("EditEmail"))
             {

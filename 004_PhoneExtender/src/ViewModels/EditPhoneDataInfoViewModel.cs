@@ -106,7 +106,7 @@ namespace PhoneExtender.ViewModels
         {
             if (propertyName.Equals("DeletePhone"))
             {
-                OnPhoneDeleted((int)Type, Data);
+                OnPhoneDeleted(previousType, previousData);
             }
             else if (propertyName.Equals("EditPhone"))
             {

@@ -157,13 +157,16 @@ namespace PhoneExtender.ViewModels
             {
                 //// if the device just lost its active connection, blank out all pop ups to reset everything
                 Log.LogInformation(@"Hiding displayed notifications since connection has been lost");
+                this.CallNotificationVisible = false;
                 lock (this.Notifications)
                 {
-                    this.dispatcher.BeginInvoke(new ThreadStart(() => this.Notifications.Clear()));
+                    // visibility is decided after the clear, on the UI thread
+                    this.dispatcher.BeginInvoke(new ThreadStart(() =>
+                    {
+                        this.Notifications.Clear();
+                        this.UpdateVisibility();
+                    }));
                 }
-
-                this.CallNotificationVisible = false;
-                this.UpdateVisibility();
             }
         }
 
@@ -397,21 +400,25 @@ namespace PhoneExtender.ViewModels
         {
             Log.LogInformation("Notification window view model received text message send status, Connection Id: {0}, Request Id: {1}, Send Status: {2}", originatingDeviceKey, requestId, sendStatus);
 
-            lock (this.notificationLock)
+            //// on the UI thread, where the notifications are added and removed
+            this.dispatcher.BeginInvoke(new ThreadStart(() =>
             {
-                string messageGuid = null;
-                if (this.requestCodeMap.TryGetValue(requestId, out messageGuid))
+                lock (this.notificationLock)
                 {
-                    foreach (var notification in this.Notifications)
+                    string messageGuid = null;
+                    if (this.requestCodeMap.TryGetValue(requestId, out messageGuid))
                     {
-                        if (notification.NotificationId == messageGuid)
+                        foreach (var notification in this.Notifications)
                         {
-                            notification.NotifySendingStatus(sendStatus);
-                            break;
+                            if (notification.NotificationId == messageGuid)
+                            {
+                                notification.NotifySendingStatus(sendStatus);
+                                break;
+                            }
                         }
                     }
                 }
-            }
+            }));
         }
 
         private void OnReply(string messageId, string deviceKey, string senderId, string senderAddress, string message)
@@ -490,9 +497,12 @@ namespace PhoneExtender.ViewModels
                 try
                 {
                     //// Lookup the registry to find the user path to the MailBeep
-                    object registryValue = Registry.CurrentUser
-                                                                                                       .OpenSubKey(@"AppEvents\Schemes\Apps\.Default\MailBeep\.Current")
-                                                                                                       .GetValue(string.Empty);
+                    object registryValue;
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"AppEvents\Schemes\Apps\.Default\MailBeep\.Current"))
+                    {
+                        registryValue = key.GetValue(string.Empty);
+                    }
+
                     if (registryValue is string && !string.IsNullOrEmpty(registryValue as string))
                     {
                         string beepPath = registryValue as string;

@@ -139,7 +139,7 @@ namespace PhoneExtender.ViewModels
                     {
                         PhoneType previousType = !PhoneTypeList.Contains(Type) && EditType == PhoneType.Other ? Type : EditType;
                         onEditNumberEventHandler((int)Type, (int)previousType, Data, EditData);
-                        Type = EditType;
+                        Type = previousType;
                         Data = EditData;
                     }
                     else

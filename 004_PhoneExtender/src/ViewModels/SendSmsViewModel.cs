@@ -563,7 +563,12 @@ namespace PhoneExtender.ViewModels
                 }
                 // wait for up to 5 seconds for a response
                 queryAnswerWait.WaitOne(5000);
-                if (contactQueryDictionary.TryGetValue(contactQueryRequestId, out contactQueryList))
+                bool answered;
+                lock (this)
+                {
+                    answered = contactQueryDictionary.TryGetValue(contactQueryRequestId, out contactQueryList);
+                }
+                if (answered)
                 {
                     foreach (ContactQuery query in contactQueryList)
                     {
@@ -590,19 +595,15 @@ namespace PhoneExtender.ViewModels
         /// <param name="requestId">The request ID.</param>
         private void OnContactQueryAnswered(string uniqueConnectionId, List<ContactQuery> contactQueryList, uint requestId)
         {
-            // waits until a query being sent is recorded
+            // under the lock, so it waits until a query being sent is recorded
             lock (this)
             {
-            }
-
-            if (contactQueryDictionary.ContainsKey(requestId))
-            {
-                lock (this)
+                if (contactQueryDictionary.ContainsKey(requestId))
                 {
                     contactQueryDictionary[requestId] = contactQueryList;
+                    // signal the sending thread
+                    queryAnswerWait.Set();
                 }
-                // signal the sending thread
-                queryAnswerWait.Set();
             }
         }
 
@@ -688,6 +689,9 @@ namespace PhoneExtender.ViewModels
                     DisplayName = newAddress,
                     Address = newAddress
                 };
+
+                // a selected contact is added once; what is typed afterwards is a number of its own
+                selectedContact = null;
 
                 if (!Addresses.Contains(address))
                 {

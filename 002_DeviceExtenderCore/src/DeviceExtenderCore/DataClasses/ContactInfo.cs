@@ -37,8 +37,9 @@ namespace DeviceExtenderCore.DataClasses
                 Log.LogInformation("Received {0} contacts", collection.Contacts.Count);
                 return collection.Contacts;
             }
-            catch
+            catch (System.Exception ex)
             {
+                Log.LogError(ex, "Contact list could not be parsed");
                 return new List<ContactInfo>();
             }
         }

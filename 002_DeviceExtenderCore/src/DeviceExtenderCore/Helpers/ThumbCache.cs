@@ -334,7 +334,10 @@ namespace DeviceExtenderCore.Helpers
     /// </summary>
     public void DestroyCache()
     {
-      cacheData.Clear();
+      lock (this)
+      {
+        cacheData.Clear();
+      }
     }
     #endregion
 
