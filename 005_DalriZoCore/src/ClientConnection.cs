@@ -425,14 +425,10 @@ namespace DalriZoCore
                 while (true)
                 {
                     byte[] headerbuffer = new byte[7];
-                    // Read fills up to 7 bytes; a header that arrives in pieces is completed by
-                    // further reads, and a stream that ends before all 7 bytes came is treated as
-                    // ended.
+                    // Read waits for all 7 bytes, however they arrive, and returns fewer only when
+                    // the stream ends first; a short header is therefore treated as the end of the
+                    // stream, never parsed.
                     int headerBytesRead = this.dataStream.Read(headerbuffer);
-                    for (int read = headerBytesRead; read > 0 && headerBytesRead < headerbuffer.Length; headerBytesRead += read)
-                    {
-                        read = this.dataStream.Read(headerbuffer, headerBytesRead, headerbuffer.Length - headerBytesRead);
-                    }
 
                     if (headerbuffer == null || headerBytesRead < headerbuffer.Length)
                     {
