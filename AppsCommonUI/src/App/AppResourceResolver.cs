@@ -19,10 +19,9 @@ namespace AppsCommon.UI.App
 		/// <returns></returns>
 		public static string GetApplicationResource(string resourceIndex)
 		{
-			object obj = System.Windows.Application.Current == null ? null : System.Windows.Application.Current.TryFindResource(resourceIndex);
-			string retStr = obj != null ? (string)obj : string.Empty;
+			object resource = System.Windows.Application.Current == null ? null : System.Windows.Application.Current.TryFindResource(resourceIndex);
 
-			return retStr;
+			return resource != null ? (string)resource : string.Empty;
 		}
 	}
 }

@@ -77,8 +77,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 		/// <returns>String that represents the property name </returns>
 		public string PropName(Expression<Func<T, object>> exp)
 		{
-			string propertyName = GetPropertyName(exp);
-			return propertyName;
+			return GetPropertyName(exp);
 		}
 
 		#region Helper Methods
@@ -90,8 +89,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 		/// <param name="exp">a lambda of the form: vm => vm.PropertyName </param>
 		protected void NotifyPropertyChanged(Expression<Func<T, object>> exp)
 		{
-			string propertyName = GetPropertyName(exp);
-			NotifyPropertyChanged(propertyName);
+			NotifyPropertyChanged(GetPropertyName(exp));
 		}
 
 		/// <summary>
