@@ -10,7 +10,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 {
 	public static class CheckBoxHandler
 	{
-		public static readonly DependencyProperty CheckHandlerProperty =
+		public static readonly DependencyProperty CheckBoxHandlerProperty =
 			DependencyProperty.RegisterAttached("CheckBoxHandler",
 												typeof(bool),
 												typeof(CheckBoxHandler),
@@ -26,12 +26,12 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 		public static bool GetCheckBoxHandler(DependencyObject obj)
 		{
-			return (bool)obj.GetValue(CheckBoxHandler.CheckHandlerProperty);
+			return (bool)obj.GetValue(CheckBoxHandler.CheckBoxHandlerProperty);
 		}
 
 		public static void SetCheckBoxHandler(DependencyObject obj, bool value)
 		{
-			obj.SetValue(CheckBoxHandler.CheckHandlerProperty, value);
+			obj.SetValue(CheckBoxHandler.CheckBoxHandlerProperty, value);
 		}
 
 		public static void Handler(DependencyObject d, DependencyPropertyChangedEventArgs e)

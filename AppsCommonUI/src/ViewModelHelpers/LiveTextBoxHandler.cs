@@ -15,7 +15,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 {
 	public static class LiveTextBoxHandler
 	{
-		public static readonly DependencyProperty TextBoxHandlerProperty =
+		public static readonly DependencyProperty LiveTextBoxHandlerProperty =
 			DependencyProperty.RegisterAttached("LiveTextBoxHandler",
 												typeof(bool),
 												typeof(LiveTextBoxHandler),
@@ -32,13 +32,13 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 		public static bool GetLiveTextBoxHandler(DependencyObject obj)
 		{
-			return (bool)obj.GetValue(LiveTextBoxHandler.TextBoxHandlerProperty);
+			return (bool)obj.GetValue(LiveTextBoxHandler.LiveTextBoxHandlerProperty);
 		}
 
 
 		public static void SetLiveTextBoxHandler(DependencyObject obj, bool value)
 		{
-			obj.SetValue(LiveTextBoxHandler.TextBoxHandlerProperty, value);
+			obj.SetValue(LiveTextBoxHandler.LiveTextBoxHandlerProperty, value);
 		}
 
 

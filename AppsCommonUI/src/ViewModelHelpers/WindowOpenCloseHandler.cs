@@ -13,7 +13,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 {
 	public static class WindowOpenCloseHandler
 	{
-		public static readonly DependencyProperty WindowProperty =
+		public static readonly DependencyProperty WindowHandlerProperty =
 						DependencyProperty.RegisterAttached("WindowHandler",
 															typeof(bool),
 															typeof(WindowOpenCloseHandler),
@@ -21,13 +21,13 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 		public static bool GetWindowHandler(DependencyObject obj)
 		{
-			return (bool)obj.GetValue(WindowProperty);
+			return (bool)obj.GetValue(WindowHandlerProperty);
 		}
 
 
 		public static void SetWindowHandler(DependencyObject obj, bool value)
 		{
-			obj.SetValue(WindowProperty, value);
+			obj.SetValue(WindowHandlerProperty, value);
 		}
 
 
