@@ -36,19 +36,19 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 		public static void Handler(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			CheckBox button = d as CheckBox;
+			CheckBox checkBox = d as CheckBox;
 
-			if (button != null)
+			if (checkBox != null)
 			{
 				if ((bool)e.NewValue)
 				{
-					button.Click += new RoutedEventHandler(OnClick);
+					checkBox.Click += new RoutedEventHandler(OnClick);
 				}
 				else
 				{
 					// As with the subscribe above, a delegate to the same static method compares
 					// equal, so this removes it.
-					button.Click -= new RoutedEventHandler(OnClick);
+					checkBox.Click -= new RoutedEventHandler(OnClick);
 				}
 			}
 		}
@@ -60,12 +60,12 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 			if (checkBox != null)
 			{
-				CheckBoxTag check = checkBox.Tag as CheckBoxTag;
-				if (check != null)
+				CheckBoxTag cbTag = checkBox.Tag as CheckBoxTag;
+				if (cbTag != null)
 				{
 					// Click is raised after the toggle, so this is the new state. An indeterminate
 					// (null) state is reported as true.
-					check.Click(checkBox.IsChecked ?? true);
+					cbTag.Click(checkBox.IsChecked ?? true);
 				}
 			}
 		}

@@ -77,8 +77,8 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 			if (txtBox != null)
 			{
-				LiveTextBoxTag ltBox = txtBox.Tag as LiveTextBoxTag;
-				if (ltBox != null)
+				LiveTextBoxTag ltTag = txtBox.Tag as LiveTextBoxTag;
+				if (ltTag != null)
 				{
 					// This is a pain but really needed to solve a 
 					// UpdateSource problem I was having
@@ -86,7 +86,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 					// The binding source is updated first, so the view model already holds the new
 					// text when TextChange reaches it.
-					ltBox.TextChange();
+					ltTag.TextChange();
 				}
 			}
 		}
@@ -97,8 +97,8 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 			if (txtBox != null)
 			{
-				LiveTextBoxTag ltBox = txtBox.Tag as LiveTextBoxTag;
-				if (ltBox != null)
+				LiveTextBoxTag ltTag = txtBox.Tag as LiveTextBoxTag;
+				if (ltTag != null)
 				{
 					// Only Enter forces a source update here; all keys are still passed on to the
 					// tag below.
@@ -109,7 +109,7 @@ namespace AppsCommon.UI.ViewModelHelpers
 						txtBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
 					}
 
-					ltBox.KeyDown(e.Key);
+					ltTag.KeyDown(e.Key);
 				}
 			}
 		}
@@ -120,10 +120,10 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 			if (txtBox != null)
 			{
-				LiveTextBoxTag ltBox = txtBox.Tag as LiveTextBoxTag;
-				if (ltBox != null)
+				LiveTextBoxTag ltTag = txtBox.Tag as LiveTextBoxTag;
+				if (ltTag != null)
 				{
-					ltBox.Link(new WpfFrameworkElement(txtBox));
+					ltTag.Link(new WpfFrameworkElement(txtBox));
 				}
 			}
 		}
@@ -134,11 +134,11 @@ namespace AppsCommon.UI.ViewModelHelpers
 
 			if (txtBox != null)
 			{
-				LiveTextBoxTag ltBox = txtBox.Tag as LiveTextBoxTag;
-				if (ltBox != null)
+				LiveTextBoxTag ltTag = txtBox.Tag as LiveTextBoxTag;
+				if (ltTag != null)
 				{
 					// Passing null drops the wrapper link made at Initialized.
-					ltBox.Link(null);
+					ltTag.Link(null);
 				}
 			}
 		}
