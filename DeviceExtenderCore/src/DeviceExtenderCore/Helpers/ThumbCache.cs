@@ -86,13 +86,13 @@ namespace DeviceExtenderCore.Helpers
     public void PrintCache()
     {
       Trace.WriteLine("CACHE DUMP \n{");
-      foreach (string key in cacheData.Keys)
+      foreach (string deviceId in cacheData.Keys)
       {
-        Trace.WriteLine(key);
-        HashSet<string> deviceKeys = cacheData[key];
-        foreach (string deviceKey in deviceKeys)
+        Trace.WriteLine(deviceId);
+        HashSet<string> contactIds = cacheData[deviceId];
+        foreach (string contactId in contactIds)
         {
-          Trace.WriteLine(" " + deviceKey);
+          Trace.WriteLine(" " + contactId);
         }
       }
       Trace.WriteLine("}");
