@@ -146,7 +146,7 @@ namespace DeviceExtenderCore.Helpers
             cacheData.Add(deviceId, new HashSet<string>());
           }
 
-          cacheData[deviceId].Add(contactId.ToString());
+          cacheData[deviceId].Add(contactId);
         }
       }
       catch (Exception ex)
@@ -278,7 +278,7 @@ namespace DeviceExtenderCore.Helpers
             // remove the file from the cache
             if (cacheData.ContainsKey(deviceId))
             {
-              cacheData[deviceId].Remove(contactId.ToString());
+              cacheData[deviceId].Remove(contactId);
             }
           }
           catch (Exception ex)
