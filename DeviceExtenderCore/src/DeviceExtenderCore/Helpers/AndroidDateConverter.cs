@@ -16,8 +16,7 @@ namespace DeviceExtenderCore.Helpers
     /// <returns>Returns a DateTime value.</returns>
     public static DateTime Convert(double value)
     {
-      DateTime result = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(value).ToLocalTime();
-      return result;
+      return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(value).ToLocalTime();
     }
   }
 }
