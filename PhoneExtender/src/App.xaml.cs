@@ -122,9 +122,9 @@ namespace PhoneExtender
 			this.notifyIcon.Text = AppsCommon.UI.App.AppResourceResolver.GetApplicationResource("NotifyIconText");
 
 			this.notifyMenu = new ContextMenu();
-			MenuItem alarmCancelItem = new MenuItem(AppsCommon.UI.App.AppResourceResolver.GetApplicationResource("ExitMenuItem"));
-			alarmCancelItem.Click += new EventHandler(this.ExitClick);
-			this.notifyMenu.MenuItems.Add(alarmCancelItem);
+			MenuItem exitMenuItem = new MenuItem(AppsCommon.UI.App.AppResourceResolver.GetApplicationResource("ExitMenuItem"));
+			exitMenuItem.Click += new EventHandler(this.ExitClick);
+			this.notifyMenu.MenuItems.Add(exitMenuItem);
 
 			this.notifyIcon.ContextMenu = this.notifyMenu;
 
@@ -190,11 +190,11 @@ namespace PhoneExtender
 			{
 				silentMode = true;
 			}
-			SplashScreen spashScreen;
+			SplashScreen splashScreen;
 			if (!silentMode)
 			{
-				spashScreen = new SplashScreen("/Images/TEP_splash.jpg");
-				spashScreen.Show(true);
+				splashScreen = new SplashScreen("/Images/TEP_splash.jpg");
+				splashScreen.Show(true);
 			}
 			#region setup core objects
 			Log.LogInformation("setting up core objects");
@@ -225,10 +225,10 @@ namespace PhoneExtender
 
 			Log.LogInformation("Setting up dalrizo service");
 			string dalrizo_config = Path.Combine(path, "server.config");
-			var wcs = new DalriZoCore.DalriZoService("teleportext", dalrizo_config);
+			var dalrizoService = new DalriZoCore.DalriZoService("teleportext", dalrizo_config);
             
             Log.LogInformation("Initializing sdk");
-            ServerStartStatus startup = wcs.SdkInitialize("IntelTeleportExtender");
+            ServerStartStatus startup = dalrizoService.SdkInitialize("IntelTeleportExtender");
 
             if (startup != ServerStartStatus.Success)
             {
@@ -241,8 +241,7 @@ namespace PhoneExtender
                 return;
             }
             {
-                DeviceAccess dat = new DeviceAccess(wcs);
-                deviceAccess = dat;
+                deviceAccess = new DeviceAccess(dalrizoService);
 
                 string name = settings.GetSetting(SettingKey.PcName, string.Empty);
                 if (string.IsNullOrEmpty(name))
@@ -264,7 +263,7 @@ namespace PhoneExtender
                         return;
                     }
                 }
-                dat.OnRequestingAuthorization += OnRequestingAuthorization;
+                deviceAccess.OnRequestingAuthorization += OnRequestingAuthorization;
             }
             
                 IoC.RegisterInstance<IReadyDeviceAccess>(deviceAccess);
