@@ -289,7 +289,7 @@ namespace PhoneExtender
 
 			if (!silentMode)
 			{
-				ShowMediaWindow();
+				ShowMainWindow();
 			}
 	
 			this.notificationViewModel = new NotificationWindowViewModel ( new DispatcherViewModel ( this.Dispatcher ), IoC.Resolve<IDeviceCalls>(), IoC.Resolve<IDeviceMessaging>(), IoC.Resolve<IReadyDeviceAccess>(), IoC.Resolve<IContactsModel>(), IoC.Resolve<ISettingsModel>() );
@@ -299,7 +299,7 @@ namespace PhoneExtender
 
 		private void OnActivateRequested()
 		{
-			this.ShowMediaWindow();
+			this.ShowMainWindow();
 		}
 
 		/// <summary>
@@ -324,7 +324,7 @@ namespace PhoneExtender
 		/// <param name="authToken"></param>
 		private void OnRequestingAuthorization ( string deviceId, string authToken )
 		{
-			ShowMediaWindow ();			
+			ShowMainWindow ();			
 		}
 
 		/// <summary>
@@ -337,7 +337,7 @@ namespace PhoneExtender
 			MouseEventArgs me = e as MouseEventArgs;
 			if ( me != null && me.Button == MouseButtons.Left && !shuttingDown )
 			{
-				ShowMediaWindow();
+				ShowMainWindow();
 			}
 		}
 
@@ -386,7 +386,7 @@ namespace PhoneExtender
 			}
 			if ( !silentMode )
 			{
-				this.ShowMediaWindow ();
+				this.ShowMainWindow ();
 			}
 			if (kill)
 			{
@@ -402,7 +402,7 @@ namespace PhoneExtender
 		/// </summary>
 		[SuppressMessage ( "Microsoft.Portability", "CA1903:UseOnlyApiFromTargetedFramework", MessageId = "System.Windows.Threading.Dispatcher.#BeginInvoke(System.Delegate,System.Windows.Threading.DispatcherPriority,System.Object[])", Justification = "Uisng .net 3.5 sp1" )]
 		[SuppressMessage ( "Microsoft.Portability", "CA1903:UseOnlyApiFromTargetedFramework", MessageId = "System.Windows.Threading.Dispatcher.#BeginInvoke(System.Delegate,System.Object[])", Justification = "using .net 3.5 sp1" )]
-		private void ShowMediaWindow ()
+		private void ShowMainWindow ()
 		{
 			lock ( this )
 			{
