@@ -46,17 +46,17 @@ namespace PhoneExtender.Models
             
             if (contact.RawContacts != null)
             {
-                foreach (var phoneAddresses in contact.RawContacts)
+                foreach (var rawContact in contact.RawContacts)
                 {
-                    if (phoneAddresses.PhoneNumbers != null)
+                    if (rawContact.PhoneNumbers != null)
                     {
-                        (phoneAddresses.PhoneNumbers as List<ContactData>).ForEach(
+                        (rawContact.PhoneNumbers as List<ContactData>).ForEach(
                             p => this.PhoneNumbers[p.Data] = new ContactDataModel{ Row = p.RowId, Data = p.Data, Type = p.Type });
                     }
 
-                    if (phoneAddresses.EmailAddresses != null)
+                    if (rawContact.EmailAddresses != null)
                     {
-                        (phoneAddresses.EmailAddresses as List<ContactData>).ForEach(
+                        (rawContact.EmailAddresses as List<ContactData>).ForEach(
                             e => this.EmailAddresses[e.Data] = new ContactDataModel{ Row = e.RowId, Data = e.Data, Type = e.Type });
                     }
                 }
@@ -96,27 +96,27 @@ namespace PhoneExtender.Models
             this.EmailAddresses = new Dictionary<string, ContactDataModel>();
             if (details.RawContacts != null)
             {
-                foreach (var phoneAddresses in details.RawContacts)
+                foreach (var rawContact in details.RawContacts)
                 {
-                    if (phoneAddresses.PhoneNumbers != null)
+                    if (rawContact.PhoneNumbers != null)
                     {
-                        (phoneAddresses.PhoneNumbers as List<ContactData>).ForEach(
+                        (rawContact.PhoneNumbers as List<ContactData>).ForEach(
                             p => this.PhoneNumbers[p.Data] =  new ContactDataModel{ Row = p.RowId, Data = p.Data, Type = p.Type });
                     }
 
-                    if (phoneAddresses.EmailAddresses != null)
+                    if (rawContact.EmailAddresses != null)
                     {
-                        (phoneAddresses.EmailAddresses as List<ContactData>).ForEach(
+                        (rawContact.EmailAddresses as List<ContactData>).ForEach(
                             e => this.EmailAddresses[e.Data] = new ContactDataModel{ Row = e.RowId, Data = e.Data, Type = e.Type });
                     }
                 }
             }
         }
 
-        public bool TryGetRowDataId(string data, bool phoneType, out long rowId)
+        public bool TryGetRowDataId(string data, bool isPhoneNumber, out long rowId)
         {
             ContactDataModel result = new ContactDataModel();
-            if (phoneType)
+            if (isPhoneNumber)
             {
                 if (this.PhoneNumbers != null &&
                     this.PhoneNumbers.TryGetValue(data, out result))
