@@ -31,8 +31,6 @@ namespace PhoneExtender.Models
 
             this.Id = contact.LookupKey ?? string.Empty;
             this.DisplayName = contact.DisplayName ?? string.Empty;
-
-            this.DisplayName = contact.DisplayName ?? string.Empty;
             this.FirstName = contact.FirstName ?? this.DisplayName;
             this.MiddleName = contact.MiddleName ?? string.Empty;
             this.LastName = contact.LastName ?? string.Empty;
