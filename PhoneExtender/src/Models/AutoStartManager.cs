@@ -65,8 +65,7 @@ namespace PhoneExtender.Models
         {
             var entryName = Assembly.GetEntryAssembly().GetName().Name;
             var exeFullPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + @"\";
-            var filePath = Path.Combine(exeFullPath, entryName + ".exe");
-            return filePath;
+            return Path.Combine(exeFullPath, entryName + ".exe");
         }
     }
 }
