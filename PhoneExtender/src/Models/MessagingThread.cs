@@ -422,10 +422,10 @@ namespace PhoneExtender.Models
                         //Depending on the type of message...
                         switch (t.MessageType)
                         {
-                            case 1:
+                            case (int)ThreadItemType.Received:
                                 type = ThreadItemType.Received;
                                 break;
-                            case 2:
+                            case (int)ThreadItemType.Sent:
                                 type = ThreadItemType.Sent;
                                 break;
                             default:
