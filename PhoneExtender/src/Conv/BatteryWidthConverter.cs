@@ -15,8 +15,8 @@ namespace PhoneExtender.Conv
                 return 0;
             }
 
-            var mMaxWidthString = parameter as string;
-            var maxWidth = Convert.ToInt32(mMaxWidthString);
+            var maxWidthString = parameter as string;
+            var maxWidth = Convert.ToInt32(maxWidthString);
             var batteryPercent = (int) value;
             var batteryWidth = (int) ((decimal)batteryPercent/100*maxWidth);
 

@@ -16,10 +16,10 @@ namespace PhoneExtender.Conv
         {
             if (value != null)
             {
-                var returnValue = value as byte[];
-                if (returnValue != null)
+                var imageData = value as byte[];
+                if (imageData != null)
                 {
-                    using (var stream = new MemoryStream(returnValue))
+                    using (var stream = new MemoryStream(imageData))
                     {
                         try
                         {

@@ -22,13 +22,13 @@ namespace PhoneExtender.Conv
                 throw new ArgumentNullException("value");
             }
 
-            var sdt = value as DateTime?;
-            if (sdt == null)
+            var dateValue = value as DateTime?;
+            if (dateValue == null)
             {
                 throw new ArgumentException("Invalid value passed to DateTimeFormatConverter");
             }
 
-            var dt = sdt.Value;
+            var dt = dateValue.Value;
 
             if (dt.Year < nowDateTime.Year)
             {

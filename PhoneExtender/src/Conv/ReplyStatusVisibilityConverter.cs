@@ -59,10 +59,10 @@ namespace PhoneExtender.Conv
                                 }
                        };
 
-            var view = visibilityCases
+            var matchingCase = visibilityCases
                 .SingleOrDefault(p => (p.Param == parameterName && p.Status == sendStatus));
 
-            if (view != null)
+            if (matchingCase != null)
             {
                 visibility = Visibility.Visible;
             }
