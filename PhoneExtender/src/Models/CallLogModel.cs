@@ -133,16 +133,16 @@ namespace PhoneExtender.Models
 
             var newItemsList = new List<ICallLogItem>();
             // add calls to call history
-            foreach (var i in callList.CallList)
+            foreach (var call in callList.CallList)
             {
-                if (i == null)
+                if (call == null)
                 {
                     continue;
                 }
 
-                var newItem = new CallLogItem(i.Address ?? string.Empty, deviceKey, i.Duration, i.CallTime);
-                newItem.ContactId = i.ContactId;
-                newItem.Type = (CallLogItemType)i.Type;
+                var newItem = new CallLogItem(call.Address ?? string.Empty, deviceKey, call.Duration, call.CallTime);
+                newItem.ContactId = call.ContactId;
+                newItem.Type = (CallLogItemType)call.Type;
                 
                 lock (synchLock)
                 {
