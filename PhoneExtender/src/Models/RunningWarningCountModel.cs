@@ -26,12 +26,12 @@ namespace PhoneExtender.Models
         /// <summary>
         /// Saves a number
         /// </summary>
-        /// <param name="setting">Count</param>
-        public void SaveSettings(int setting)
+        /// <param name="count">Count</param>
+        public void SaveSettings(int count)
         {
-            Log.LogInformation("Saving warning count " + setting);
+            Log.LogInformation("Saving warning count " + count);
 
-            settings.SaveSettings(SettingKey.RunningWarningCount, setting.ToString());
+            settings.SaveSettings(SettingKey.RunningWarningCount, count.ToString());
         }
 
         /// <summary>
