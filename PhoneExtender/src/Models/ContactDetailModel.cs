@@ -185,10 +185,10 @@ namespace PhoneExtender.Models
                     {
                         if (this.PhoneNumbers != null)
                         {
-                            var contact = this.PhoneNumbers.Values.SingleOrDefault(p => p.Row == Convert.ToInt64(rowId));
-                            if (contact != null)
+                            var phoneData = this.PhoneNumbers.Values.SingleOrDefault(p => p.Row == Convert.ToInt64(rowId));
+                            if (phoneData != null)
                             {
-                                this.PhoneNumbers[contact.Data].Type = Convert.ToInt32(newValue);
+                                this.PhoneNumbers[phoneData.Data].Type = Convert.ToInt32(newValue);
                             }
                         }
 
@@ -199,10 +199,10 @@ namespace PhoneExtender.Models
                     {
                         if (this.EmailAddresses != null)
                         {
-                            var contact = this.EmailAddresses.Values.SingleOrDefault(e => e.Row == Convert.ToInt64(rowId));
-                            if (contact != null) 
+                            var emailData = this.EmailAddresses.Values.SingleOrDefault(e => e.Row == Convert.ToInt64(rowId));
+                            if (emailData != null) 
                             {
-                                this.EmailAddresses[contact.Data].Type = Convert.ToInt32(newValue);
+                                this.EmailAddresses[emailData.Data].Type = Convert.ToInt32(newValue);
                             }
                         }
 
