@@ -415,7 +415,7 @@ namespace PhoneExtender.Models
                     foreach (var t in thread.Threads)
                     {
                         var dateTimeSpanSinceEpoch = TimeSpan.FromMilliseconds(t.MessageDate);
-                        var dateTimeSinceBeginning = AndroidDateConverter.Convert(dateTimeSpanSinceEpoch.TotalSeconds); //Convert it to a C# DateTime object
+                        var messageTime = AndroidDateConverter.Convert(dateTimeSpanSinceEpoch.TotalSeconds); //Convert it to a C# DateTime object
 
                         var type = ThreadItemType.Ignore;
 
@@ -436,7 +436,7 @@ namespace PhoneExtender.Models
                                 continue;
                         }
 
-                        var item = new MessagingThreadItem(t.Message, type, dateTimeSinceBeginning, t.MessageDate, 0, true);
+                        var item = new MessagingThreadItem(t.Message, type, messageTime, t.MessageDate, 0, true);
                         threadItems.Add(item);
                         newItems.Add(item);
                     }
