@@ -224,8 +224,8 @@ namespace PhoneExtender
 			}
 
 			Log.LogInformation("Setting up dalrizo service");
-			string dalrizo_config = Path.Combine(path, "server.config");
-			var dalrizoService = new DalriZoCore.DalriZoService("teleportext", dalrizo_config);
+			string dalrizoConfig = Path.Combine(path, "server.config");
+			var dalrizoService = new DalriZoCore.DalriZoService("teleportext", dalrizoConfig);
             
             Log.LogInformation("Initializing sdk");
             ServerStartStatus startup = dalrizoService.SdkInitialize("IntelTeleportExtender");
