@@ -424,7 +424,7 @@ namespace DalriZoCore
                 // returning on a zero-byte read or by an exception.
                 while (true)
                 {
-                    byte[] headerbuffer = new byte[7];
+                    byte[] headerbuffer = new byte[PacketHeader.HeaderLength];
                     // Read waits for all 7 bytes, however they arrive, and returns fewer only when
                     // the stream ends first; a short header is therefore treated as the end of the
                     // stream, never parsed.

@@ -17,7 +17,7 @@ namespace DalriZoCore
         /// <summary>
         /// constant defining the packet length
         /// </summary>
-        public const int PacketLength = 7;
+        public const int HeaderLength = 7;
     	
         /// <summary>
         /// Gets or sets the version.
@@ -83,7 +83,7 @@ namespace DalriZoCore
         /// <returns>byte array</returns>
         public byte[] GetBytes()
         {
-            byte[] headerBytes = new byte[PacketLength];
+            byte[] headerBytes = new byte[HeaderLength];
             headerBytes[0] = this.Version; 
             // For example, opcode 0x0102 and length 5 give the bytes 01 02 for the opcode and 00
             // 00 00 05 for the length, whatever the host's byte order.
