@@ -606,7 +606,7 @@ namespace DalriZoCore
             if (e.Status == IapStatus.NoError)
             {
                 Log.LogInformation("New client has no error status");
-                ConnectionHandle connection = (ConnectionHandle)e.Connection;
+                ConnectionHandle connection = e.Connection;
 
                 if (connection != null && !connection.IsInvalid && !connection.IsClosed)
                 {
@@ -615,9 +615,7 @@ namespace DalriZoCore
                     // Setup connection to wrap this connection handle object
                     ClientConnection client = new ClientConnection(connection);
 
-                    ClientPairHandler authenticationHandler = null;
-                    authenticationHandler = (id, token) => this.asyncPairing(id, token);
-                    client.OnPairRequest += authenticationHandler;
+                    client.OnPairRequest += (id, token) => this.asyncPairing(id, token);
 
                     client.OnPairingFailed += () => this.connectionIdPairingFailed(client.GeneratedId);
 
@@ -672,25 +670,18 @@ namespace DalriZoCore
                 Log.LogInformation("Listener OnClientDropped called");
                 lock (this.clientDictionary)
                 {
-                    Dictionary<string, ClientConnection>.KeyCollection keys = this.clientDictionary.Keys;
-                    foreach (string key in keys)
+                    foreach (string key in this.clientDictionary.Keys)
                     {
-                        WaitCallback localCallback = null;
                         ClientConnection conn = this.clientDictionary[key];
-                        ConnectionHandle connection = (ConnectionHandle)e.Connection;
+                        ConnectionHandle connection = e.Connection;
                         if (conn.HandleId == connection.DangerousGetHandle())
                         {
                             this.clientDictionary.Remove(key);
 
-                            if (localCallback == null)
+                            ThreadPool.QueueUserWorkItem((x) =>
                             {
-                                localCallback = (x) =>
-                                    {
-                                        this.connectionIdDisconnect(conn.GeneratedId);
-                                    };
-                            }
-
-                            ThreadPool.QueueUserWorkItem(localCallback);
+                                this.connectionIdDisconnect(conn.GeneratedId);
+                            });
                             break;
                         }
                     }
