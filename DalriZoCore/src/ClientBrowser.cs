@@ -176,8 +176,7 @@ namespace DalriZoCore
                 // Create an Identity
                 if (!Storage.IsValidIdentity(config.IdentityMoniker))
                 {
-                    Guid identityMoniker = Storage.CreateIdentity();
-                    config.IdentityMoniker = identityMoniker;
+                    config.IdentityMoniker = Storage.CreateIdentity();
                 }
 
                 return true;

@@ -573,8 +573,7 @@ namespace DalriZoCore
             if (!Storage.IsValidStore(this.serverConfig.StoreMoniker))
             {
                 Log.LogError("WCService: Invalid storage: " + this.serverConfig.StoreMoniker);
-                var store = Storage.CreateStore(appName, string.Empty, string.Empty);
-                this.serverConfig.StoreMoniker = store;
+                this.serverConfig.StoreMoniker = Storage.CreateStore(appName, string.Empty, string.Empty);
             }
 
             Storage.SetStore(this.serverConfig.StoreMoniker);
@@ -582,15 +581,13 @@ namespace DalriZoCore
             if (!Storage.IsValidServiceDescription(this.serverConfig.ServiceMoniker))
             {
                 Log.LogError("WCService: Invalid service: " + this.serverConfig.ServiceMoniker);
-                var serviceMoniker = Storage.CreateServiceDescription(serviceTypeName, string.Empty, 0, 0x10);
-                this.serverConfig.ServiceMoniker = serviceMoniker;
+                this.serverConfig.ServiceMoniker = Storage.CreateServiceDescription(serviceTypeName, string.Empty, 0, 0x10);
             }
 
             if (!Storage.IsValidIdentity(this.serverConfig.IdentityMoniker))
             {
                 Log.LogError("WCService: Invalid identity: " + this.serverConfig.IdentityMoniker);
-                var id = Storage.CreateIdentity();
-                this.serverConfig.IdentityMoniker = id;
+                this.serverConfig.IdentityMoniker = Storage.CreateIdentity();
             }
         }
 
