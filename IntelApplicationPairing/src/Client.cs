@@ -229,7 +229,7 @@ namespace Intel.ApplicationPairing
         protected override bool ReleaseHandle()
         {
             //Native call
-            IapStatus status = NativeMethods.IapConnectionDestroy((IntPtr)this.handle);
+            IapStatus status = NativeMethods.IapConnectionDestroy(this.handle);
 
             return (IapStatus.NoError == status);
         }

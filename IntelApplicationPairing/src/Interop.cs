@@ -109,7 +109,7 @@ namespace Intel.ApplicationPairing
             }
 
             //Native call
-            IapStatus status = NativeMethods.IapBrowserUIUnsubscribe(_browserUIHandle, (IntPtr)this.handle);
+            IapStatus status = NativeMethods.IapBrowserUIUnsubscribe(_browserUIHandle, this.handle);
 
             return (IapStatus.NoError == status);
         }
@@ -240,7 +240,7 @@ namespace Intel.ApplicationPairing
             }
 
             //Native call
-            IapStatus status = NativeMethods.IapAdvertiserUnsubscribe(_advertiserHandle, (IntPtr)this.handle);
+            IapStatus status = NativeMethods.IapAdvertiserUnsubscribe(_advertiserHandle, this.handle);
 
             return (IapStatus.NoError == status);
         }
@@ -305,7 +305,7 @@ namespace Intel.ApplicationPairing
         protected override bool ReleaseHandle()
         {
             //Native call
-            return (IapStatus.NoError == NativeMethods.IapResolverDestroy((IntPtr)this.handle));
+            return (IapStatus.NoError == NativeMethods.IapResolverDestroy(this.handle));
         }
     }
 
@@ -339,9 +339,7 @@ namespace Intel.ApplicationPairing
                 // Promises a non-null result, which the invariant on the backing field supports.
                 Contract.Ensures(null != Contract.Result<ConnectionHandle>());
 
-                var r = _clientSession;
-
-                return r;
+                return _clientSession;
             }
             private set
             {
@@ -357,9 +355,7 @@ namespace Intel.ApplicationPairing
         {
             get
             {
-                var r = _status;
-
-                return r;
+                return _status;
             }
             private set
             {
