@@ -247,7 +247,7 @@ namespace Intel.ApplicationPairing
 
         internal static AdvertiserSubscription Create(
             AdvertiserHandle advertiserHandle,
-            OnAdvertisedT onAdvertized,
+            OnAdvertisedT onAdvertised,
             OnAdvertiseErrorT onError,
             IntPtr context)
         {
@@ -260,7 +260,7 @@ namespace Intel.ApplicationPairing
 
             AdvertiserEvents advertiserEvents = new AdvertiserEvents()
             {
-                OnAdvertised = onAdvertized,
+                OnAdvertised = onAdvertised,
                 OnError = onError
             };
 
