@@ -20,11 +20,11 @@ namespace Intel.ApplicationPairing
     //          Events
     // *************************
 
-    /// <summary>Event arguments for the <see cref="IapListener.Started"/> and
-    /// <see cref="IapListener.Stopped"/> events.</summary>
+    /// <summary>Event arguments for the <see cref="Listener.OnStarted"/> and
+    /// <see cref="Listener.OnStopped"/> events.</summary>
     /// <remarks>These events are raised by the listener after a successful or
     /// unsuccessful start or stop request. The parent object sender can be cast
-    /// to an <see cref="IapListener"/> object to get access to the listener's
+    /// to a <see cref="Listener"/> object to get access to the listener's
     /// properties.</remarks>
     public class ListenerStartStopEventArgs : EventArgs
     {
@@ -56,8 +56,7 @@ namespace Intel.ApplicationPairing
         }
     }
 
-    /// <summary>Event arguments for the <see cref="IapListener.ClientAccepted"/> and
-    /// <see cref="IapListener.ClientDropped"/> events.</summary>
+    /// <summary>Event arguments for the <see cref="Connection.OnProgress"/> event.</summary>
     /// <remarks>These events are raised by the listener after a client requests
     /// an <see cref="ConnectionState.Open"/> or <see cref="ConnectionState.Closed"/>
     /// connection state transition.</remarks>
@@ -203,7 +202,7 @@ namespace Intel.ApplicationPairing
     }
 
     /// <summary>Represents a client connection</summary>
-    /// <seealso cref="IapListener"/>
+    /// <seealso cref="Listener"/>
     public sealed class ConnectionHandle : SafeHandleZeroOrMinusOneIsInvalid
     {
         /// <summary>

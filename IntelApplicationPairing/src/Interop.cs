@@ -311,8 +311,7 @@ namespace Intel.ApplicationPairing
 
     #region Client OperationEvents
 
-    /// <summary>Event arguments for the <see cref="IapListener.ClientAccepted"/> and
-    /// <see cref="IapListener.ClientDropped"/> events.</summary>
+    /// <summary>Event arguments for the <see cref="Listener.OnClientDropped"/> event.</summary>
     /// <remarks>These events are raised by the listener after a client requests
     /// an <see cref="ConnectionState.Open"/> or <see cref="ConnectionState.Closed"/>
     /// connection state transition.</remarks>
