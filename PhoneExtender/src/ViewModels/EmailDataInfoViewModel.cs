@@ -4,7 +4,7 @@ using PhoneExtender.Models;
 
 namespace PhoneExtender.ViewModels
 {
-    public class EmailDataInfoViewModel: ViewModelBase<PhoneDataInfoViewModel>
+    public class EmailDataInfoViewModel: ViewModelBase<EmailDataInfoViewModel>
     {
         public EmailDataInfoViewModel(EmailType type, string data)
         {

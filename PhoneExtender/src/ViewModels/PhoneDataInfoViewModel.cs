@@ -137,9 +137,9 @@ namespace PhoneExtender.ViewModels
                 case "SaveNumber":
                     if (!string.IsNullOrEmpty(EditData))
                     {
-                        PhoneType previousType = !PhoneTypeList.Contains(Type) && EditType == PhoneType.Other ? Type : EditType;
-                        onEditNumberEventHandler((int)Type, (int)previousType, Data, EditData);
-                        Type = previousType;
+                        PhoneType newType = !PhoneTypeList.Contains(Type) && EditType == PhoneType.Other ? Type : EditType;
+                        onEditNumberEventHandler((int)Type, (int)newType, Data, EditData);
+                        Type = newType;
                         Data = EditData;
                     }
                     else
