@@ -313,7 +313,7 @@ namespace PhoneExtender.ViewModels
             {
                 Log.LogInformation("Executing notification window sms code in ui thread");
 
-                string tempGuidString = Guid.NewGuid().ToString();
+                string notificationId = Guid.NewGuid().ToString();
 
                 byte[] thumbData = string.IsNullOrEmpty(senderId) ? null : this.GetThumbnailData(senderId, deviceKey);
 
@@ -324,7 +324,7 @@ namespace PhoneExtender.ViewModels
                     senderDisplayName = senderAddress;
                 }
 
-                var item = new NotificationItemViewModel(tempGuidString, deviceKey, thumbData)
+                var item = new NotificationItemViewModel(notificationId, deviceKey, thumbData)
                 {
                     SenderAddress = senderAddress, SenderDisplayName = senderDisplayName, SenderId = senderId
                 };

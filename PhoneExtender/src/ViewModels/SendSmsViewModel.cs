@@ -348,10 +348,10 @@ namespace PhoneExtender.ViewModels
                                         {
                                             byte[] image = contact.HasPhoto ?
                                                 GetThumbnail(contact.Id, device) : null;
-                                            ContactComboItem tmpContact = new ContactComboItem(contact.DisplayName, contact.Id,
+                                            ContactComboItem comboItem = new ContactComboItem(contact.DisplayName, contact.Id,
                                                 number, contact.PhoneNumbers[number].GetPhoneType(), image);
-                                            tmpContact.OnTargetSelected += OnAddressSelected;
-                                            numbersAdded.Add(tmpContact.Number + tmpContact.Name, tmpContact);
+                                            comboItem.OnTargetSelected += OnAddressSelected;
+                                            numbersAdded.Add(comboItem.Number + comboItem.Name, comboItem);
                                         }
                                     }
                                 }
