@@ -16,10 +16,10 @@ namespace PhoneExtender.Views
 
             this.Dispatcher.BeginInvoke(new ThreadStart(delegate ()
             {
-                Object obj = this.DataContext;
-                if (obj != null)
+                Object dataContext = this.DataContext;
+                if (dataContext != null)
                 {
-                    ContactsViewModel viewModel = obj as ContactsViewModel;
+                    ContactsViewModel viewModel = dataContext as ContactsViewModel;
                     if (viewModel != null)
                     {
                         viewModel.OnScrollToTop    += new Action(this.OnScrollToTop);

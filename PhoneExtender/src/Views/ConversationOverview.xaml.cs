@@ -23,15 +23,15 @@ namespace PhoneExtender.Views
 
         private void SetupKeyboardListener ()
         {
-            Object obj = this.DataContext;
-            if ( obj != null )
+            Object dataContext = this.DataContext;
+            if ( dataContext != null )
             {
-                ConversationOverviewViewModel cViewModel = obj as ConversationOverviewViewModel;
-                if ( cViewModel != null )
+                ConversationOverviewViewModel viewModel = dataContext as ConversationOverviewViewModel;
+                if ( viewModel != null )
                 {
-                    cViewModel.OnFocusReplyText    += new Action(this.OnFocusReplyText);
-                    cViewModel.OnFocusSearchText   += new Action(this.OnFocusSearchText);
-                    cViewModel.OnScrollOverviewToTop += new Action ( OnScrollOverviewToTop );
+                    viewModel.OnFocusReplyText    += new Action(this.OnFocusReplyText);
+                    viewModel.OnFocusSearchText   += new Action(this.OnFocusSearchText);
+                    viewModel.OnScrollOverviewToTop += new Action ( OnScrollOverviewToTop );
                 }
             }
         }
