@@ -38,7 +38,7 @@ namespace PhoneExtender.Views
 
         private void OnScrollOverviewToTop ()
         {
-            if ( this.ContactList == null )
+            if ( this.ConversationList == null )
             {
                 Log.LogError ( "Contact list was null" );
                 return;
@@ -46,8 +46,8 @@ namespace PhoneExtender.Views
             
             try
             {
-                if ( this.ContactList.Items != null && this.ContactList.Items.Count > 0 && this.ContactList.SelectedItem != null ) {
-                    this.ContactList.ScrollIntoView ( this.ContactList.SelectedItem );
+                if ( this.ConversationList.Items != null && this.ConversationList.Items.Count > 0 && this.ConversationList.SelectedItem != null ) {
+                    this.ConversationList.ScrollIntoView ( this.ConversationList.SelectedItem );
                 }
             }
             catch ( Exception ex )
