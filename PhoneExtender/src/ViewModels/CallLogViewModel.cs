@@ -250,10 +250,10 @@ namespace PhoneExtender.ViewModels
             List<CallLogItemViewModel> toInsert = new List<CallLogItemViewModel>();
             foreach (ICallLogItem item in callHistory)
             {
-                CallLogItemViewModel addviewmodel = new CallLogItemViewModel(item, this.thumbCache, this.contactsModel);
-                addviewmodel.OnMouseDown += new MouseDownHandler(this.OnMouseDown);
-                addviewmodel.OnSendSmsToContact += new SendSmsToContactHandler(this.OnSendSmsToContact);
-                toInsert.Add(addviewmodel);
+                CallLogItemViewModel itemViewModel = new CallLogItemViewModel(item, this.thumbCache, this.contactsModel);
+                itemViewModel.OnMouseDown += new MouseDownHandler(this.OnMouseDown);
+                itemViewModel.OnSendSmsToContact += new SendSmsToContactHandler(this.OnSendSmsToContact);
+                toInsert.Add(itemViewModel);
             }
 
             // Sort list based on timestamp

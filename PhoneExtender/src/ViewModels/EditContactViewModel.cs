@@ -188,24 +188,24 @@ namespace PhoneExtender.ViewModels
             // Convert the incoming phone list to a list of edit view models
             PhoneNumbers = new ObservableCollection<EditPhoneDataInfoViewModel>();
 
-            EditPhoneDataInfoViewModel newmodel;
+            EditPhoneDataInfoViewModel phoneModel;
             foreach (PhoneDataInfoViewModel phone in selectedContact.PhoneNumbers)
             {
-                newmodel = new EditPhoneDataInfoViewModel(phone.Type, phone.Data);
-                PhoneNumbers.Add(newmodel);
-                newmodel.OnPhoneDeleted += OnPhoneDeleted;
-                newmodel.OnPhoneEdited += OnPhoneEdited;
+                phoneModel = new EditPhoneDataInfoViewModel(phone.Type, phone.Data);
+                PhoneNumbers.Add(phoneModel);
+                phoneModel.OnPhoneDeleted += OnPhoneDeleted;
+                phoneModel.OnPhoneEdited += OnPhoneEdited;
             }
 
             EmailAddresses = new ObservableCollection<EditEmailDataInfoViewModel>();
 
-            EditEmailDataInfoViewModel newEmodel;
+            EditEmailDataInfoViewModel emailModel;
             foreach (EmailDataInfoViewModel email in selectedContact.EmailAddresses)
             {
-                newEmodel = new EditEmailDataInfoViewModel(email.Type, email.Data);
-                EmailAddresses.Add(newEmodel);
-                newEmodel.OnEmailDeleted += OnEmailDeleted;
-                newEmodel.OnEmailEdited += OnEmailEdited;
+                emailModel = new EditEmailDataInfoViewModel(email.Type, email.Data);
+                EmailAddresses.Add(emailModel);
+                emailModel.OnEmailDeleted += OnEmailDeleted;
+                emailModel.OnEmailEdited += OnEmailEdited;
             }
 
             // Initialize ViewModels for Textboxes
