@@ -22,9 +22,7 @@ namespace PhoneExtender.Views
             if (cc == null || swappedTemplate.ContainsKey(cc))
                 return;
 
-            var controlTemplate = (ControlTemplate)Resources["FocusTemplate"];
-
-            cc.Template = controlTemplate;
+            cc.Template = (ControlTemplate)Resources["FocusTemplate"];
             cc.ApplyTemplate();
 
             var tb = (TextBox)cc.Template.FindName("PART_Focus", cc);

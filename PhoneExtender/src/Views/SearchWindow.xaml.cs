@@ -29,8 +29,7 @@ namespace PhoneExtender.Views
                 return;
             }
 
-            var template = (ControlTemplate)this.Resources["FocusTemplate"];
-            cc.Template = template;
+            cc.Template = (ControlTemplate)this.Resources["FocusTemplate"];
             cc.ApplyTemplate();
 
             TextBox partFocus = (TextBox)cc.Template.FindName("PART_Focus", cc);
