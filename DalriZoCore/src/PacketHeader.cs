@@ -15,7 +15,7 @@ namespace DalriZoCore
     public class PacketHeader
     {
         /// <summary>
-        /// constant defining the packet length
+        /// constant defining the header length
         /// </summary>
         public const int HeaderLength = 7;
     	
