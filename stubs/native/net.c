@@ -639,8 +639,9 @@ static iap_status refuse(void *connection, char frame, enum conn_state outcome)
     conn_t *c = decide(connection, outcome);
     if (!c)
         return client_answer(connection, frame);
-    send_frame(c, frame, NULL);
+    /* the outcome first: once told, the client drops the connection, and the owner detaches its listener */
     raise_outcome(c, outcome);
+    send_frame(c, frame, NULL);
     command_done(c);
     return IAP_NO_ERROR;
 }
