@@ -248,7 +248,9 @@ namespace Tests
                 Assert.Equal(new[] { "1002r2", string.Empty }, toContact.Addresses.Select(a => a.ContactId));
                 Assert.Equal(SendingStatus.Sent, toContact.MessageSendStatus);
                 Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetId\":\"1002r2\"") && r.Value.Contains("Meeting moved"));
-                Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetAddress\":\"+15550166666\"") && r.Value.Contains("Meeting moved"));
+                // The window closes on the first send status, which can come before the send to a typed number (sent once its
+                // contact query is answered): that send is waited for.
+                DeviceStack.WaitUntil(() => requests.Any(r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetAddress\":\"+15550166666\"") && r.Value.Contains("Meeting moved")));
 
                 // Typed numbers: resolved through a contact query, then one send each.
                 SendSmsViewModel toNumbers = new SendSmsViewModel(dispatcher);
@@ -264,7 +266,7 @@ namespace Tests
                 Assert.Equal(SendingStatus.Sent, toNumbers.MessageSendStatus);
                 Assert.Contains(requests, r => r.Key == OpCodeValue.QueryContactId && r.Value.Contains("+15550166666"));
                 Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetId\":\"1003r3\"") && r.Value.Contains("See you"));
-                Assert.Contains(requests, r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetAddress\":\"+15550166666\"") && r.Value.Contains("See you"));
+                DeviceStack.WaitUntil(() => requests.Any(r => r.Key == OpCodeValue.NotifySmsMessage && r.Value.Contains("\"TargetAddress\":\"+15550166666\"") && r.Value.Contains("See you")));
             }
         }
     }
